@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using LanraLix.Shared;
 
 namespace LanraLix.Core.Launcher;
 

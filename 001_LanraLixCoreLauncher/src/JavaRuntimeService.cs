@@ -607,7 +607,7 @@ public sealed class JavaRuntimeService
         // and "amd64" give true, "x86" gives false, and an empty arch (no OS_ARCH line and no
         // probe value) also gives true.
         return new JavaRuntime(javaExe, bin, ParseMajorVersion(version), version,
-            is64Bit: !NetCompat.Contains(arch, "x86", StringComparison.OrdinalIgnoreCase) || NetCompat.Contains(arch, "64", StringComparison.Ordinal));
+            Is64Bit: !NetCompat.Contains(arch, "x86", StringComparison.OrdinalIgnoreCase) || NetCompat.Contains(arch, "64", StringComparison.Ordinal));
     }
 
     private static bool TryProbeVersion(string javaExe, out string version, out string arch)

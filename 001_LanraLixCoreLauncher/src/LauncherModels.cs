@@ -52,7 +52,7 @@ public sealed record JavaDownloadInfo(
 /// </summary>
 public sealed record InstallProgress(
     string Stage,
-    int Percentage,
+    int Percentage = -1,
     string? Detail = null,
     string? File = null,
     long FileDone = 0,

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using LanraLix.Core.Compat;
-using LanraLix.Core.Manifest;
 
 namespace LanraLix.Core.Launcher;
 
