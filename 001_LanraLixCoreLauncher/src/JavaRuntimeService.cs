@@ -1103,6 +1103,9 @@ public sealed class JavaRuntimeService
             }
         }
 
+        // The file is closed before it is read back for the hash check.
+        target.Close();
+
         // The hash is checked only when the API supplied one, and the comparison ignores case. A
         // mismatch throws and leaves the bad archive on disk, so the install stops before
         // extraction.

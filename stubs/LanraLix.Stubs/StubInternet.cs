@@ -33,6 +33,8 @@ public sealed class StubInternet : IAsyncDisposable
         MicrosoftHosts.Map(_app);
         AuthServers.Map(_app);
         AgentHosts.Map(_app);
+        AdoptiumHost.Map(_app);
+        ModrinthHost.Map(_app);
         _proxy = new TcpListener(IPAddress.Loopback, 0);
     }
 
