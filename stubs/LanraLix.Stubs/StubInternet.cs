@@ -30,6 +30,7 @@ public sealed class StubInternet : IAsyncDisposable
             options.Listen(IPAddress.Loopback, 0);
         });
         _app = builder.Build();
+        GameDownloadHosts.Map(_app);
         MicrosoftHosts.Map(_app);
         AuthServers.Map(_app);
         AgentHosts.Map(_app);

@@ -7,7 +7,7 @@ namespace LanraLix.Tests;
 /// <summary>
 /// Starts the stand-ins once, before any test runs, and points this process at them: HTTPS_PROXY
 /// for the product's HttpClients, SSL_CERT_FILE (in the native environment too, where OpenSSL
-/// reads it) for the stand-in CA, and XDG_CONFIG_HOME so that nothing is written to the user's
+/// reads it) for the stand-in CA, JAVA_HOME for the stand-in JDK, and XDG_CONFIG_HOME so that nothing is written to the user's
 /// own application data.
 /// </summary>
 public static class Stubs
@@ -22,6 +22,7 @@ public static class Stubs
         Internet = StubInternet.StartAsync(Path.Combine(Folder, "internet")).GetAwaiter().GetResult();
         Set("HTTPS_PROXY", Internet.ProxyUrl);
         Set("SSL_CERT_FILE", Internet.Certificates.CaPath);
+        Set("JAVA_HOME", AdoptiumHost.JdkFolder);
         Set("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Folder, "config")).FullName);
     }
 

@@ -9,7 +9,6 @@ public class JavaAndModDownloadTests
     public void Detect_finds_the_JDK_named_by_JAVA_HOME_and_PickBest_applies_the_version_rules()
     {
         using var runtimes = new TempFolder();
-        Environment.SetEnvironmentVariable("JAVA_HOME", AdoptiumHost.JdkFolder);
 
         var found = new JavaRuntimeService(runtimes.Path).Detect();
 
