@@ -29,6 +29,9 @@ public sealed class GameInstallationService
 
     public void SetDownloadSource(bool useMirror) => _useMirror = useMirror;
 
+    /// <summary>当前选中的下载源（整合包安装沿用它）。</summary>
+    internal bool UseMirror => _useMirror;
+
     public async Task<IReadOnlyList<GameVersionInfo>> GetRemoteVersionsAsync()
     {
         using var manifest = JsonDocument.Parse(await GetStringAsync(ManifestUrl, _useMirror, CancellationToken.None).ConfigureAwait(false));

@@ -36,6 +36,7 @@ public sealed class StubInternet : IAsyncDisposable
         AgentHosts.Map(_app);
         AdoptiumHost.Map(_app);
         ModrinthHost.Map(_app);
+        CatalogServer.Map(_app);
         _proxy = new TcpListener(IPAddress.Loopback, 0);
     }
 
@@ -49,6 +50,9 @@ public sealed class StubInternet : IAsyncDisposable
 
     /// <summary>The plain HTTP listener, for the servers a user types the address of.</summary>
     public string HttpBase { get; private set; } = string.Empty;
+
+    /// <summary>The catalog server stand-in's endpoint (the App's catalog-endpoint setting).</summary>
+    public string CatalogEndpoint => HttpBase + CatalogServer.Prefix;
 
     public static async Task<StubInternet> StartAsync(string folder)
     {

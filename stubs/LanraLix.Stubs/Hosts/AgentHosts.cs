@@ -1,6 +1,7 @@
 // Stand-ins for the hosts GameArgumentsBuilder downloads its login agents from:
 // authlib-injector.yushi.moe (latest.json and the jar) and login.mc-user.com:233 (nide8auth).
-// The jars are small zips built here with a manifest naming the agent class.
+// The jars are small zips built here with a manifest naming the agent class; the same class
+// always gives the same bytes.
 using System.IO.Compression;
 using System.Text;
 
@@ -29,7 +30,9 @@ public static class AgentHosts
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
         {
-            using var writer = new StreamWriter(zip.CreateEntry("META-INF/MANIFEST.MF").Open(), Encoding.ASCII);
+            var entry = zip.CreateEntry("META-INF/MANIFEST.MF");
+            entry.LastWriteTime = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
+            using var writer = new StreamWriter(entry.Open(), Encoding.ASCII);
             writer.Write($"Manifest-Version: 1.0\r\nPremain-Class: {premainClass}\r\n\r\n");
         }
 
