@@ -52,4 +52,10 @@ public sealed class ServerEntry
 public sealed record ServerAddress(string Label, string Host, int Port = 25565);
 
 /// <summary>专属客户端的一条下载链接。</summary>
-public sealed record ClientDownload(string Label, string Url, string? ExtractCode = null, string? Note = null);
+public sealed record ClientDownload
+{
+    public string Label { get; init; } = string.Empty;
+    public string Url { get; init; } = string.Empty;
+    public string? ExtractCode { get; init; }
+    public string? Note { get; init; }
+}

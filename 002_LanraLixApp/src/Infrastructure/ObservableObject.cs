@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Media.TextFormatting;
 
 namespace LanraLix.App.Infrastructure
 {

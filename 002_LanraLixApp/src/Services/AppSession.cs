@@ -44,14 +44,14 @@ namespace LanraLix.App.Services
 
             // Offline accounts are filtered out whenever the edition disallows offline login, so
             // they can never be restored or selected.
-            AccountList = Accounts.Load().Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.Offline).ToList();
+            AccountList = Accounts.Load().Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线).ToList();
             // Setting CurrentAccount and CurrentVersionId below would otherwise call
             // PersistSelection and overwrite saved values during restore.
             _suppressPersist = true;
             // Fallback order: last used account, then first offline account if allowed, then first
             // account, else null.
             var restored = RestoreAccount()
-                ?? (AppEdition.AllowsOfflineLogin ? AccountList.FirstOrDefault(a => a.Kind == AccountKind.Offline) : null)
+                ?? (AppEdition.AllowsOfflineLogin ? AccountList.FirstOrDefault(a => a.Kind == AccountKind.离线) : null)
                 ?? AccountList.FirstOrDefault();
             CurrentAccount = restored;
             var lastVersion = Settings.LastVersionId;
@@ -149,7 +149,7 @@ namespace LanraLix.App.Services
         {
             // Deep-scan results override nothing: for a duplicate path the earlier cached entry
             // wins because GroupBy keeps the first.
-            var deeper = Java.Detect(deepScan: true, onProgress: onProgress, cancellationToken: cancellationToken);
+            var deeper = Java.Detect(deepSearch: true, onProgress: onProgress, cancellationToken: cancellationToken);
             // 合并：去重后按主版本号降序，保持稳定展示
             var merged = (_javaCache ?? [])
                 .Concat(deeper)
@@ -263,7 +263,7 @@ namespace LanraLix.App.Services
             // Applies the same offline filter as the constructor; CurrentAccount is not
             // re-validated here.
             AccountList = Accounts.Load()
-                .Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.Offline)
+                .Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线)
                 .ToList();
         }
 

@@ -7,8 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Threading;
-using LanraLix.App.Controls;
 using LanraLix.Core.Compat;
 using LanraLix.App.Infrastructure;
 using LanraLix.Core.Launcher;
@@ -95,7 +93,7 @@ public sealed class DownloadManager : ObservableObject
         // A running task only stops when its work observes the token, and RunAsync records the
         // final status. A waiting task is marked cancelled here instead, and Pump later skips it
         // when dequeued.
-        if (task.Status == DownloadStatus.等待中)
+        if (task.Status == DownloadStatus.排队中)
         {
             task.Status = DownloadStatus.已取消;
             // This completes waiters right away, because a cancelled waiting task never reaches

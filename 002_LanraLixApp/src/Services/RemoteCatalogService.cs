@@ -223,7 +223,7 @@ public sealed class RemoteCatalogService
                         // 有判定且判定保留时交由本地目录保留，否则直接丢弃。
                         var retain = ShouldRetainRemoved;
                         if (retain is not null && retain(removal) && orphan is not null)
-                            _store.RetainRemoved(orphan);
+                            _store.RetainRemoved(new[] { orphan }, _ => true);
                     }
 
                     // The saved revision comes from the change set, while etag and timestamp come

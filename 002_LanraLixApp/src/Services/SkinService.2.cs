@@ -65,9 +65,9 @@ public sealed class SkinService
             // service and may show the skin of a real player with the same name.
             return account.Kind switch
             {
-                AccountKind.Microsoft => await ResolveMojangAsync(account.Uuid, account.Name, cancellationToken).ConfigureAwait(false),
-                AccountKind.Yggdrasil => await ResolveYggdrasilAsync(account, cancellationToken).ConfigureAwait(false),
-                AccountKind.Offline => await ResolveMojangAsync(null, account.Name, cancellationToken).ConfigureAwait(false),
+                AccountKind.微软 => await ResolveMojangAsync(account.Uuid, account.Name, cancellationToken).ConfigureAwait(false),
+                AccountKind.外置 => await ResolveYggdrasilAsync(account, cancellationToken).ConfigureAwait(false),
+                AccountKind.离线 => await ResolveMojangAsync(null, account.Name, cancellationToken).ConfigureAwait(false),
                 _ => null,
             };
         }

@@ -163,7 +163,7 @@ public partial class InstallVersionWindow : Window
                 var javaMajor = java?.MajorVersion
                     ?? JavaRuntimeService.RequiredFeatureVersion(_session.GameRoot, gameVersion);
                 var compatible = versions
-                    .Where(v => LoaderCompatibility.Check(loader, v, gameVersion, javaMajor).Ok)
+                    .Where(v => LoaderCompatibility.Check(loader, v, gameVersion, javaMajor).Compatible)
                     .ToList();
                 var rejected = versions.Count - compatible.Count;
 

@@ -63,7 +63,7 @@ namespace LanraLix.App.Views
             // disabled while busy, so this mainly catches an empty selection.
             if (_busy || VersionBox.SelectedItem is not string versionId)
             {
-                AppendLog(new IntegrityLogEntry(IntegrityLogKind.Error, "请先选择一个已安装的版本。"));
+                AppendLog(new IntegrityLogEntry(IntegrityLogKind.Fail, "请先选择一个已安装的版本。"));
                 FlushLog();
                 return;
             }
@@ -77,7 +77,7 @@ namespace LanraLix.App.Views
             CopyResultButton.Content = "复制结果";
             SetRunningState(true);
             StatusText.Text = "正在检查 " + versionId + " …";
-            AppendLog(new IntegrityLogEntry(IntegrityLogKind.Command, "开始检查 " + versionId));
+            AppendLog(new IntegrityLogEntry(IntegrityLogKind.Header, "开始检查 " + versionId));
 
             try
             {
@@ -85,8 +85,8 @@ namespace LanraLix.App.Views
                 // are posted back here and AppendLog never runs off-thread.
                 IProgress<IntegrityLogEntry> progress = new Progress<IntegrityLogEntry>(AppendLog);
                 var report = await _integrity.CheckAsync(_session.GameRoot, versionId, progress, _cancellation.Token);
-                AppendLog(new IntegrityLogEntry(IntegrityLogKind.Command, "检查结果"));
-                AppendLog(new IntegrityLogEntry(report.IsHealthy ? IntegrityLogKind.Success : IntegrityLogKind.Error,
+                AppendLog(new IntegrityLogEntry(IntegrityLogKind.Header, "检查结果"));
+                AppendLog(new IntegrityLogEntry(report.IsHealthy ? IntegrityLogKind.Pass : IntegrityLogKind.Fail,
                     report.IsHealthy ? "✓ " + versionId + " 完整性检查通过" : "✗ " + versionId + " 存在问题"));
                 AppendLog(new IntegrityLogEntry(IntegrityLogKind.Info, report.Summary));
                 _lastResultText = BuildResultText(versionId, report);
@@ -95,7 +95,7 @@ namespace LanraLix.App.Views
                 // result text lists every issue.
                 foreach (var issue in report.Issues.Take(80))
                 {
-                    AppendLog(new IntegrityLogEntry(IntegrityLogKind.Error,
+                    AppendLog(new IntegrityLogEntry(IntegrityLogKind.Fail,
                         "[" + issue.Category + "] " + issue.Target + "：" + issue.Reason));
                 }
 
@@ -118,7 +118,7 @@ namespace LanraLix.App.Views
             }
             catch (Exception ex)
             {
-                AppendLog(new IntegrityLogEntry(IntegrityLogKind.Error, "检查失败：" + ex.Message));
+                AppendLog(new IntegrityLogEntry(IntegrityLogKind.Fail, "检查失败：" + ex.Message));
                 StatusText.Text = "检查失败";
                 App.LogLine($"完整性检查失败（{versionId}）：{ex}");
             }
@@ -231,17 +231,17 @@ namespace LanraLix.App.Views
                 var entry = _pending.Dequeue();
                 var prefix = entry.Kind switch
                 {
-                    IntegrityLogKind.Success => "✓ ",
-                    IntegrityLogKind.Error => "✗ ",
+                    IntegrityLogKind.Pass => "✓ ",
+                    IntegrityLogKind.Fail => "✗ ",
                     _ => string.Empty,
                 };
                 var run = new Run(prefix + entry.Text + Environment.NewLine)
                 {
                     Foreground = entry.Kind switch
                     {
-                        IntegrityLogKind.Error => new SolidColorBrush(Color.FromRgb(0xC0, 0x39, 0x2B)),
-                        IntegrityLogKind.Success => new SolidColorBrush(Color.FromRgb(0x2E, 0x7D, 0x32)),
-                        IntegrityLogKind.Command => new SolidColorBrush(Color.FromRgb(0x1A, 0x73, 0xE8)),
+                        IntegrityLogKind.Fail => new SolidColorBrush(Color.FromRgb(0xC0, 0x39, 0x2B)),
+                        IntegrityLogKind.Pass => new SolidColorBrush(Color.FromRgb(0x2E, 0x7D, 0x32)),
+                        IntegrityLogKind.Header => new SolidColorBrush(Color.FromRgb(0x1A, 0x73, 0xE8)),
                         _ => (Brush)FindResource("TextMutedBrush"),
                     },
                 };

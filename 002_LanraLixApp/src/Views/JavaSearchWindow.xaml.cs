@@ -38,7 +38,7 @@ public partial class JavaSearchWindow : Window
         try {
             // Progress callbacks run on the worker thread; Dispatcher.Invoke marshals each log
             // line to the UI thread and blocks the scan until it is shown.
-            var found = await Task.Run(() => _session.Java.Detect(deepScan: false, onProgress: message =>
+            var found = await Task.Run(() => _session.Java.Detect(deepSearch: false, onProgress: message =>
                 Dispatcher.Invoke(() => AppendLog(message))));
             if (_closed) return;
             ApplyResults(found, "快速扫描");
@@ -76,7 +76,7 @@ public partial class JavaSearchWindow : Window
             // The token goes both to Detect and to Task.Run, so cancellation surfaces as
             // OperationCanceledException; results found before the stop are kept only if Detect
             // returned them or cached them itself.
-            var found = await Task.Run(() => _session.Java.Detect(deepScan: true, onProgress: message =>
+            var found = await Task.Run(() => _session.Java.Detect(deepSearch: true, onProgress: message =>
                 Dispatcher.Invoke(() => AppendLog(message)), token), token);
             if (!_closed) {
                 ApplyResults(found, "深度扫描");

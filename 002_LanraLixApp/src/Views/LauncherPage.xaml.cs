@@ -30,9 +30,9 @@ namespace LanraLix.App.Views
         /// </summary>
         private static readonly (string Text, AccountKind Kind)[] AccountTypes =
         {
-            ("微软正版", AccountKind.Microsoft),
-            ("外置登录", AccountKind.External),
-            ("统一通行证", AccountKind.Yggdrasil),
+            ("微软正版", AccountKind.微软),
+            ("外置登录", AccountKind.外置),
+            ("统一通行证", AccountKind.统一通行证),
         };
 
         private readonly AppSession _session = AppSession.Current;
@@ -189,9 +189,9 @@ namespace LanraLix.App.Views
             UserTypeText.Text = account switch
             {
                 null => "选择上方账户类型后会自动弹出登录窗口",
-                { Kind: AccountKind.Offline } => "离线账户",
-                { Kind: AccountKind.External } => $"外置登录 · {account.ServerUrl}",
-                { Kind: AccountKind.Yggdrasil } => "统一通行证",
+                { Kind: AccountKind.离线 } => "离线账户",
+                { Kind: AccountKind.外置 } => $"外置登录 · {account.ServerUrl}",
+                { Kind: AccountKind.统一通行证 } => "统一通行证",
                 _ => "微软正版账户",
             };
             // Substring(0, 1) only runs when the name is not blank, so it always has at least one
@@ -313,7 +313,7 @@ namespace LanraLix.App.Views
             }
 
             SetStatus(isFirstRun ? "首次启动，请先创建一个离线账户。" : "还没有账户，请先登录。");
-            return Task.FromResult(OpenLogin(AccountKind.Offline));
+            return Task.FromResult(OpenLogin(AccountKind.离线));
         }
 
         private void SetStatus(string text) => SetHint(text);
@@ -363,6 +363,13 @@ namespace LanraLix.App.Views
         }
 
         public void NotifyAdsUpdated() => _ = RefreshHotListAsync();
+
+        /// <summary>热门与最近玩过的服务器从目录缓存重新加载。</summary>
+        public void ReloadFromCache()
+        {
+            LoadHotServers();
+            _ = LoadRecentServersAsync();
+        }
 
         /// <summary>只缓存候选服务器（热度榜 + 收藏 + 其余服务器去重）；真正的排序与筛选在
         /// <see cref="RefreshHotListAsync"/> 里做，那样切换「全部 / 国内」等选项时不用重查一遍名录。</summary>
@@ -854,7 +861,7 @@ namespace LanraLix.App.Views
             }
 
             // 微软账户的 access_token 有效期有限，启动前若快过期就用刷新令牌续期，避免进入游戏后「身份验证失败」。
-            if (_session.CurrentAccount is { Kind: AccountKind.Microsoft } microsoft &&
+            if (_session.CurrentAccount is { Kind: AccountKind.微软 } microsoft &&
                 microsoft.MicrosoftExpiresAt is { } expiresAt &&
                 expiresAt <= DateTimeOffset.Now.AddMinutes(5) &&
                 !string.IsNullOrWhiteSpace(microsoft.MicrosoftRefreshToken))
@@ -870,7 +877,7 @@ namespace LanraLix.App.Views
                     SetStatus($"微软登录已过期，需要重新登录：{ex.Message}");
                     // The old token is not used when a refresh fails. Launching continues only
                     // after a new login.
-                    if (!OpenLogin(AccountKind.Microsoft)) return;
+                    if (!OpenLogin(AccountKind.微软)) return;
                 }
             }
 

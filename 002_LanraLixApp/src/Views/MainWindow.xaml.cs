@@ -201,22 +201,22 @@ public partial class LoginWindow
 
         MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) DragMove(); };
 
-        bool offline = kind == AccountKind.Offline;
-        bool yggdrasil = kind == AccountKind.Yggdrasil;
-        bool unifiedPass = kind == AccountKind.NideUnifiedPass;
+        bool offline = kind == AccountKind.离线;
+        bool yggdrasil = kind == AccountKind.外置;
+        bool unifiedPass = kind == AccountKind.统一通行证;
 
         TitleText.Text = kind switch
         {
-            AccountKind.Microsoft => "微软正版登录",
-            AccountKind.Yggdrasil => "外置登录（Yggdrasil）",
-            AccountKind.Offline => "离线登录",
+            AccountKind.微软 => "微软正版登录",
+            AccountKind.外置 => "外置登录（Yggdrasil）",
+            AccountKind.离线 => "离线登录",
             _ => "统一通行证登录"
         };
         HintText.Text = kind switch
         {
-            AccountKind.Microsoft => "微软账号授权后即可正版进服。启动器不会接触你的账号密码——授权在微软官方页面完成。",
-            AccountKind.Yggdrasil => "使用皮肤站账号登录；启动游戏时会自动注入 authlib-injector。",
-            AccountKind.Offline => "输入一个名字即可进入游戏，只能进入关闭正版验证的服务器。",
+            AccountKind.微软 => "微软账号授权后即可正版进服。启动器不会接触你的账号密码——授权在微软官方页面完成。",
+            AccountKind.外置 => "使用皮肤站账号登录；启动游戏时会自动注入 authlib-injector。",
+            AccountKind.离线 => "输入一个名字即可进入游戏，只能进入关闭正版验证的服务器。",
             _ => "统一通行证（Nide8）：账号从服主提供的注册页注册，服务器 ID 也由服主提供。"
         };
         // These visibilities are set for every kind first. The Microsoft branch below must come
@@ -238,7 +238,7 @@ public partial class LoginWindow
         PasswordBox.Visibility = offline ? Visibility.Collapsed : Visibility.Visible;
         UserLabel.Text = offline ? "游戏名" : "邮箱 / 用户名";
 
-        if (kind == AccountKind.Microsoft)
+        if (kind == AccountKind.微软)
         {
             // 微软登录不使用任何凭据字段。
             MicrosoftPanel.Visibility = Visibility.Visible;
@@ -277,7 +277,7 @@ public partial class LoginWindow
             AccountProfile profile;
             switch (_kind)
             {
-                case AccountKind.Offline:
+                case AccountKind.离线:
                     // The offline path is checked at submit time as well as by kind, so an edition
                     // without offline login shows a message and adds no account.
                     if (!AppEdition.AllowsOfflineLogin)
@@ -295,7 +295,7 @@ public partial class LoginWindow
                     Result = _session.Accounts.LoginOffline(UserBox.Text.Trim());
                     break;
 
-                case AccountKind.Yggdrasil:
+                case AccountKind.外置:
                     if (string.IsNullOrWhiteSpace(ServerUrlBox.Text) || string.IsNullOrWhiteSpace(UserBox.Text)
                         || string.IsNullOrEmpty(PasswordBox.Password))
                     {
@@ -307,7 +307,7 @@ public partial class LoginWindow
                     Result = profile;
                     break;
 
-                case AccountKind.NideUnifiedPass:
+                case AccountKind.统一通行证:
                     if (string.IsNullOrWhiteSpace(ServerIdBox.Text) || string.IsNullOrWhiteSpace(UserBox.Text)
                         || string.IsNullOrEmpty(PasswordBox.Password))
                     {
@@ -338,7 +338,7 @@ public partial class LoginWindow
         {
             // This runs after both success and failure. The button is left disabled for the
             // Microsoft kind, which never uses it.
-            LoginButton.IsEnabled = _kind != AccountKind.Microsoft;
+            LoginButton.IsEnabled = _kind != AccountKind.微软;
         }
     }
 
@@ -503,5 +503,260 @@ internal static class MarkdownSupport
             }
         }
         return string.Join("\n", lines);
+    }
+}
+
+/// <summary>
+/// 主窗口：首页、资源下载、皮肤、设置四页，服务器详情，以及游戏进程的收尾（崩溃报告、游玩时长）。
+/// </summary>
+public partial class MainWindow
+{
+    private readonly AppSession _session = AppSession.Current;
+    private readonly LocalLatencyCache _latency = new();
+    private ServerEntry? _detailEntry;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        DownloadList.ItemsSource = DownloadManager.Current.Tasks;
+        Launcher.HintChanged += text => HintText.Text = text;
+        Settings.LauncherReloadRequested += () => Launcher.ReloadFromSettings();
+        Loaded += async (_, _) =>
+        {
+            // The catalog is checked once at start; LauncherPage reloads its lists when an update
+            // lands.
+            await _session.RemoteCatalog.CheckAsync();
+            if (AppEdition.ShowsAds && await _session.Ads.RefreshAsync()) Launcher.NotifyAdsUpdated();
+        };
+    }
+
+    private void OnNavigate(object sender, RoutedEventArgs e)
+    {
+        // Checked fires while InitializeComponent builds the first button, before the pages exist.
+        if (sender is not RadioButton { Tag: string tag } || Launcher is null) return;
+        Launcher.Visibility = tag == "home" ? Visibility.Visible : Visibility.Collapsed;
+        DownloadsPage.Visibility = tag == "downloads" ? Visibility.Visible : Visibility.Collapsed;
+        Skin.Visibility = tag == "skin" ? Visibility.Visible : Visibility.Collapsed;
+        Settings.Visibility = tag == "settings" ? Visibility.Visible : Visibility.Collapsed;
+        DetailPanel.Visibility = Visibility.Collapsed;
+    }
+
+    private void OnSubmitServer(object sender, RoutedEventArgs e) => new SubmitServerWindow(this).ShowDialog();
+
+    private void OnCancelDownload(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: DownloadTask task }) DownloadManager.Current.Cancel(task);
+    }
+
+    private void OnClearFinished(object sender, RoutedEventArgs e) => DownloadManager.Current.ClearFinished();
+
+    /// <summary>首页的服务器列表从目录缓存重新加载。</summary>
+    public void ReloadServersFromCache() => Launcher.ReloadFromCache();
+
+    /// <summary>
+    /// 当前版本符合服务器要求（Version / VersionRange）时返回 true；否则在本机已装且符合的版本里挑一个换上，
+    /// 没有符合的就提示并返回 false。
+    /// </summary>
+    public Task<bool> EnsureCompatibleVersionAsync(ServerEntry entry, string serverName)
+    {
+        var supported = string.IsNullOrWhiteSpace(entry.VersionRange) ? entry.Version : entry.VersionRange!;
+        if (string.IsNullOrWhiteSpace(supported)
+            || (_session.CurrentVersionId is { Length: > 0 } current && Fits(BaseGameVersion(current), supported)))
+        {
+            return Task.FromResult(true);
+        }
+
+        var candidates = _session.Installation.GetInstalledVersions(_session.GameRoot)
+            .Where(v => v.IsUsable && Fits(BaseGameVersion(v.Id), supported))
+            .Select(v => v.Id)
+            .ToList();
+        if (candidates.Count == 0)
+        {
+            MessageWindow.Info(this, "没有匹配的版本",
+                $"服务器「{serverName}」支持 {supported}，本机还没有安装匹配的版本。\n请先在「设置 → 安装版本」里安装一个。");
+            return Task.FromResult(false);
+        }
+
+        var picker = new VersionPickerWindow(this, serverName, supported, candidates);
+        if (picker.ShowDialog() != true || string.IsNullOrEmpty(picker.SelectedVersionId)) return Task.FromResult(false);
+        _session.CurrentVersionId = picker.SelectedVersionId;
+        Launcher.ReloadFromSettings();
+        return Task.FromResult(true);
+    }
+
+    /// <summary>版本继承链最底层的游戏版本号（加载器版本沿 inheritsFrom 找到原版）。</summary>
+    private string BaseGameVersion(string versionId)
+    {
+        var current = versionId;
+        for (var depth = 0; depth < 5; depth++)
+        {
+            try
+            {
+                var json = System.IO.Path.Combine(_session.GameRoot, "versions", current, current + ".json");
+                using var document = JsonDocument.Parse(File.ReadAllText(json));
+                if (!document.RootElement.TryGetProperty("inheritsFrom", out var parent) || parent.GetString() is not { Length: > 0 } next)
+                    return current;
+                current = next;
+            }
+            catch (Exception)
+            {
+                return current;
+            }
+        }
+        return current;
+    }
+
+    /// <summary>
+    /// "1.20.1" 与 "1.20.1" 相符；"1.20.x" / "1.20" 覆盖 1.20 的所有小版本；"1.8-1.12.2" 是闭区间；
+    /// 多个写法可以用逗号、斜杠或空格隔开。
+    /// </summary>
+    private static bool Fits(string gameVersion, string supported)
+    {
+        foreach (var token in supported.Split(new[] { ',', '，', '/', ' ', '、' }, StringSplitOptions.RemoveEmptyEntries))
+        {
+            var range = token.Split(new[] { '-', '~' }, 2);
+            if (range.Length == 2)
+            {
+                if (Compare(gameVersion, range[0]) >= 0 && (Compare(gameVersion, range[1]) <= 0 || gameVersion.StartsWith(range[1].TrimEnd('x', '.') + ".", StringComparison.Ordinal)))
+                    return true;
+                continue;
+            }
+            var prefix = token.TrimEnd('x', 'X', '+').TrimEnd('.');
+            if (gameVersion == prefix || gameVersion.StartsWith(prefix + ".", StringComparison.Ordinal)
+                || (token.EndsWith('+') && Compare(gameVersion, prefix) >= 0))
+                return true;
+        }
+        return false;
+    }
+
+    private static int Compare(string left, string right)
+    {
+        var a = left.Split('.');
+        var b = right.Split('.');
+        for (var i = 0; i < Math.Max(a.Length, b.Length); i++)
+        {
+            var x = i < a.Length && int.TryParse(a[i], out var p) ? p : 0;
+            var y = i < b.Length && int.TryParse(b[i], out var q) ? q : 0;
+            if (x != y) return x.CompareTo(y);
+        }
+        return 0;
+    }
+
+    /// <summary>显示服务器详情：名称、MOTD、介绍、线路（测延迟 / 设为首选）、收藏、专属客户端与进入按钮。</summary>
+    public async void ShowServerDetail(ServerEntry entry)
+    {
+        _detailEntry = entry;
+        DetailNameText.Text = entry.Name;
+        DetailInfoText.Text = string.Join(" · ", new[] { entry.Version, entry.Loader, entry.Region, entry.LoginMode, string.Join("/", entry.Categories), entry.QqGroup is null ? null : "QQ 群 " + entry.QqGroup }
+            .Where(s => !string.IsNullOrWhiteSpace(s)));
+        DetailDescription.Markup = string.IsNullOrWhiteSpace(entry.LongDescription) ? entry.Description : entry.LongDescription!;
+        DetailMotd.Motd = string.Empty;
+        DetailStatusText.Text = "正在查询服务器状态…";
+        var preferred = _session.Store.GetPreferredRoute(entry.Id);
+        DetailAddressList.ItemsSource = entry.AllAddresses
+            .Select((address, index) => new ViewModels.ServerAddressItem(entry.Id, address, index == 0,
+                string.Equals(preferred, new ViewModels.ServerAddressItem(entry.Id, address, false, false).EndPoint, StringComparison.OrdinalIgnoreCase)))
+            .ToList();
+        if (_latency.Get(entry.Id) is { } cached && DetailAddressList.ItemsSource is List<ViewModels.ServerAddressItem> { Count: > 0 } lines)
+            lines[0].StatusText = $"{StatusLevels.DisplayName(cached.Level)}（上次 {cached.Milliseconds?.ToString() ?? "-"} ms）";
+        DetailDownloadList.ItemsSource = entry.ClientDownloads;
+        DetailDownloadsTitle.Visibility = entry.ClientDownloads.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        UpdateFavoriteButton();
+        DetailPanel.Visibility = Visibility.Visible;
+
+        var status = await new LanraLix.Core.Networking.ServerStatusProvider().QueryAsync(entry);
+        if (_detailEntry != entry) return;
+        DetailMotd.Motd = status.Motd;
+        DetailStatusText.Text = status.IsOnline
+            ? $"在线 {status.PlayersOnline}/{status.PlayersMax} · {status.VersionName} · {status.LatencyMs} ms"
+            : "当前无法连接";
+    }
+
+    private void UpdateFavoriteButton()
+        => FavoriteButton.Content = _detailEntry is not null && _session.Store.IsFavorite(_detailEntry.Id) ? "★ 已收藏" : "☆ 收藏";
+
+    private void OnToggleFavorite(object sender, RoutedEventArgs e)
+    {
+        if (_detailEntry is null) return;
+        _session.Store.ToggleFavorite(_detailEntry.Id);
+        UpdateFavoriteButton();
+    }
+
+    private async void OnProbeAddress(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: ViewModels.ServerAddressItem item } || _detailEntry is null) return;
+        item.StatusText = "检测中…";
+        var probe = new ServerEntry { Id = item.ServerId, Address = item.Host, Port = item.Port };
+        var (level, ms) = await LocalLatencyProbe.MeasureAsync(probe, TimeSpan.FromSeconds(3));
+        item.StatusText = ms is null ? StatusLevels.DisplayName(level) : $"{StatusLevels.DisplayName(level)}（{ms} ms）";
+        if (item.IsPrimary)
+            _latency.Set(new LocalLatencyEntry(item.ServerId, level, ms, level, DateTimeOffset.Now));
+    }
+
+    private void OnSetPreferred(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: ViewModels.ServerAddressItem item }) return;
+        // The primary line needs no stored route; any other line is remembered for launches.
+        _session.Store.SetPreferredRoute(item.ServerId, item.IsPrimary ? null : item.EndPoint);
+        if (DetailAddressList.ItemsSource is IEnumerable<ViewModels.ServerAddressItem> lines)
+            foreach (var line in lines) line.IsPreferred = ReferenceEquals(line, item);
+    }
+
+    private async void OnLaunchFromDetail(object sender, RoutedEventArgs e)
+    {
+        if (_detailEntry is not { } entry) return;
+        if (!await EnsureCompatibleVersionAsync(entry, entry.Name)) return;
+        DetailPanel.Visibility = Visibility.Collapsed;
+        Launcher.PrefillServer(_session.Store.GetPreferredRoute(entry.Id) ?? entry.EndPoint);
+        HeatService.Current.RecordLaunch(entry.Id);
+        _ = _session.RemoteCatalog.ReportEventAsync("launch", entry.Id);
+        await Launcher.LaunchWithCurrentSettingsAsync();
+    }
+
+    private void OnCloseDetail(object sender, RoutedEventArgs e)
+    {
+        DetailPanel.Visibility = Visibility.Collapsed;
+        _detailEntry = null;
+    }
+
+    private void OnDetailLink(object? sender, string url) => OpenUrl(url);
+
+    private void OnDownloadLink(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+    {
+        e.Handled = true;
+        OpenUrl(e.Uri.ToString());
+    }
+
+    private static void OpenUrl(string url)
+    {
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        catch (Exception ex) { App.LogLine("打开链接失败：" + ex.Message); }
+    }
+
+    /// <summary>盯着游戏进程：退出后主页回到待机；非零退出码时收集崩溃报告并告诉玩家在哪；上报游玩时长。</summary>
+    public void TrackGameProcess(Process process, string versionId, string versionDir)
+    {
+        var started = DateTime.Now;
+        var handled = 0;
+        void OnExited()
+        {
+            if (Interlocked.Exchange(ref handled, 1) == 1) return;
+            Dispatcher.InvokeAsync(() =>
+            {
+                Launcher.ResetLaunchStatus();
+                var code = process.ExitCode;
+                _ = _session.RemoteCatalog.ReportMetricAsync("play_time", (int)(DateTime.Now - started).TotalSeconds);
+                if (code == 0) return;
+                var report = new CrashReportService().Collect(_session.GameRoot, versionId, versionDir);
+                MessageWindow.Info(this, "游戏异常退出", report is { } r
+                    ? $"游戏以退出码 {code} 结束，崩溃报告已收集到：\n{r.Directory}"
+                    : $"游戏以退出码 {code} 结束，没有找到崩溃日志。");
+            });
+        }
+
+        process.EnableRaisingEvents = true;
+        process.Exited += (_, _) => OnExited();
+        // The game may already be gone before the handler is attached.
+        if (process.HasExited) OnExited();
     }
 }

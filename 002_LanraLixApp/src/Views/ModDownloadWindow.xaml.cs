@@ -149,7 +149,7 @@ public partial class ModDownloadWindow : Window
             // combo boxes later does not alter a queued download.
             var loader = ResolveLoader(version);
             var directory = ResolveModsDirectory(version);
-            var category = ProjectType == "shader" ? DownloadCategory.Shader : DownloadCategory.Mod;
+            var category = ProjectType == "shader" ? DownloadCategory.光影 : DownloadCategory.模组;
             var kindLabel = ProjectType == "shader" ? "光影包" : "模组";
             var steps = new List<DownloadStep> { new(category, $"{kindLabel}：{mod.Title}") };
             var task = new DownloadTask($"{kindLabel} {mod.Title} → {version}", steps);

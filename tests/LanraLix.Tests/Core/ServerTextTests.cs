@@ -68,7 +68,7 @@ public class ServerTextTests
         Assert.Equal("play.example:25570", again.EndPoint);
         Assert.Equal(["生存", "模组"], again.Categories);
         Assert.True(again.RequiresCustomClient);
-        Assert.Equal(new ClientDownload("网盘", "https://pan.example/x", "abcd"), Assert.Single(again.ClientDownloads));
+        Assert.Equal(new ClientDownload { Label = "网盘", Url = "https://pan.example/x", ExtractCode = "abcd" }, Assert.Single(again.ClientDownloads));
         Assert.Equal(
             [("play.example", 25570), ("ct.play.example", 25566)],
             again.AllAddresses.Select(a => (a.Host, a.Port)));
