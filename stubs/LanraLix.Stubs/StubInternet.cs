@@ -37,6 +37,7 @@ public sealed class StubInternet : IAsyncDisposable
         AdoptiumHost.Map(_app);
         ModrinthHost.Map(_app);
         CatalogServer.Map(_app);
+        MojangHosts.Map(_app);
         _proxy = new TcpListener(IPAddress.Loopback, 0);
     }
 

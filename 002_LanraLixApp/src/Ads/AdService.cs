@@ -36,7 +36,7 @@ public sealed class AdService
 
     public string SessionId { get; } = Guid.NewGuid().ToString("N");
 
-    public AdService(string? deviceId = null)
+    public AdService(string? deviceId = null, string? endpoint = null)
     {
         var dir = AppSettings.Directory;
         Directory.CreateDirectory(dir);
@@ -46,7 +46,7 @@ public sealed class AdService
         _deviceId = string.IsNullOrWhiteSpace(deviceId) ? "unknown" : deviceId;
         _http = new HttpClient
         {
-            BaseAddress = new Uri("http://203.0.113.10/mcsl-server".TrimEnd('/') + "/"),
+            BaseAddress = new Uri((endpoint ?? "http://203.0.113.10/mcsl-server").TrimEnd('/') + "/"),
             Timeout = TimeSpan.FromSeconds(3),
         }; // 广告服务器地址 + 请求头
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("LanraLixLauncher/0.2");

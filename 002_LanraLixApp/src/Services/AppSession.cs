@@ -25,19 +25,19 @@ namespace LanraLix.App.Services
             // Modpacks shares the same Installation instance so mirror selection below also
             // applies to modpack downloads.
             Modpacks = new ModpackInstaller(Installation,
-                new ServerCurseForgeResolver(AppInfo.CatalogEndpoint, AppInfo.CatalogClientKey));
+                new ServerCurseForgeResolver(Settings.CatalogEndpoint, AppInfo.CatalogClientKey));
             Launch = new GameLaunchService();
             Catalog = new CatalogStore();
             // Servers dropped from the remote catalog are kept when they are a favorite or appear
             // in history, matched case-insensitively.
-            RemoteCatalog = new RemoteCatalogService(Catalog)
+            RemoteCatalog = new RemoteCatalogService(Catalog, new CatalogApiClient(Settings.CatalogEndpoint))
             {
                 ShouldRetainRemoved = id => Store.IsFavorite(id)
                                             || Store.History.Any(h => string.Equals(h.ServerId, id, System.StringComparison.OrdinalIgnoreCase)),
             };
-            Icons = new IconCache(new CatalogApiClient());
+            Icons = new IconCache(new CatalogApiClient(Settings.CatalogEndpoint));
             Tips = new TipsService();
-            Ads = new Ads.AdService(Catalog.DeviceId);
+            Ads = new Ads.AdService(Catalog.DeviceId, Settings.CatalogEndpoint);
             // Subscribed after Tips is created; remote catalog updates trigger a tips reload.
             RemoteCatalog.TipsUpdated += Tips.Reload;
             Installation.SetDownloadSource(Settings.UseMirror);

@@ -49,6 +49,9 @@ namespace LanraLix.App.Services
         public bool TrayAfterLaunch { get; set; } = true;
         public int MaxConcurrentDownloads { get; set; } = 2;
 
+        /// <summary>公共目录服务端地址（目录、图标、整合包解析、广告共用）。</summary>
+        public string CatalogEndpoint { get; set; } = AppInfo.CatalogEndpoint;
+
         /// <summary>解析游戏目录：显式配置 > 探测 > .minecraft 默认位置（即便尚未创建）。</summary>
         public string ResolveGameDirectory()
         {

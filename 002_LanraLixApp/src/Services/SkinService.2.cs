@@ -8,6 +8,9 @@ using LanraLix.Core.Launcher;
 
 namespace LanraLix.App.Services;
 
+/// <summary>玩家皮肤：原始 PNG、是否细手臂模型与来源。</summary>
+public sealed record SkinInfo(byte[]? SkinPng, bool IsSlim, string Source);
+
 /// <summary>依账号解析皮肤 PNG：本地文件 > Mojang 正版 > Yggdrasil 外置；24h 本地缓存。</summary>
 public sealed class SkinService
 {

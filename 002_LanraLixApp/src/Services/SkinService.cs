@@ -79,5 +79,3 @@ internal static class SkinHead
     }
 }
 
-/// <summary>玩家皮肤：原始 PNG、是否细手臂模型与来源。</summary>
-public sealed record SkinInfo(byte[]? SkinPng, bool IsSlim, string Source);

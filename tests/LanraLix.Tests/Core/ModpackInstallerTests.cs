@@ -8,7 +8,7 @@ namespace LanraLix.Tests.Core;
 public class ModpackInstallerTests
 {
     private static ModpackInstaller Installer() => new(new GameInstallationService(),
-        new ServerCurseForgeResolver(Stubs.Internet.CatalogEndpoint, CatalogServer.ClientKey));
+        new ServerCurseForgeResolver(Stubs.Internet.CatalogEndpoint, "stand-in-client-key"));
 
     private static string Zip(TempFolder dir, params (string Name, string Text)[] entries)
     {
