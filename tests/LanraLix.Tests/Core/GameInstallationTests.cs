@@ -129,3 +129,29 @@ public class GameInstallationTests
             installed.Select(v => (v.Id, v.IsUsable)));
     }
 }
+
+public class InstallProgressWatcherTests
+{
+    [Fact]
+    public async Task The_watcher_reports_landed_files_passes_external_reports_on_and_goes_quiet_in_opaque_mode()
+    {
+        using var game = new TempFolder();
+        var reports = new System.Collections.Concurrent.ConcurrentQueue<InstallProgress>();
+        using var watcher = new InstallProgressWatcher(game.Path, new SyncProgress<InstallProgress>(reports.Enqueue), 50);
+
+        watcher.Start("正在准备安装");
+        watcher.ReportExternal(new InstallProgress("下载游戏文件", 30));
+        game.Write("libraries/a.jar", new byte[2048]);
+        await Task.Delay(300);
+        watcher.SetOpaqueMode(true);
+        await Task.Delay(100);
+        var quietFrom = reports.Count;
+        await Task.Delay(200);
+        watcher.ReportOpaqueStep("正在用 OptiFine 安装器注入", TimeSpan.FromSeconds(75));
+
+        Assert.Equal("正在准备安装", reports.First().Stage);
+        Assert.Contains(reports, r => r.Stage == "下载游戏文件" && r.Percentage == 30 && r.Detail == "已下载 1 个文件 / 0.0 MB" && r.FileDone == 2048);
+        Assert.Equal(quietFrom + 1, reports.Count);
+        Assert.Equal("正在用 OptiFine 安装器注入（已用 1:15）", reports.Last().Stage);
+    }
+}
