@@ -164,7 +164,8 @@ public sealed class AdService
                 remaining.Add(item); // 网络异常：保留
             }
         }
-        lock (_fileGate) { _queue = remaining; }
+        // Events reported while this flush was sending are not in the snapshot and stay queued.
+        lock (_fileGate) { _queue = remaining.Concat(_queue.Where(e => !snapshot.Contains(e))).ToList(); }
         SaveFile(_queuePath, _queue);
     }
 

@@ -8,6 +8,12 @@ namespace LanraLix.Tests.App;
 [Collection("App")]
 public class AdServiceTests
 {
+    private static string QueueFile()
+    {
+        try { return File.ReadAllText(Path.Combine(AppSettings.Directory, "ads-queue.json")); }
+        catch (IOException) { return string.Empty; }
+    }
+
     [Fact]
     public async Task Ads_stay_behind_the_edition_gate_and_fetch_cache_and_report_signed_events()
     {
@@ -34,7 +40,9 @@ public class AdServiceTests
         {
             ads.Report(item, "click_join");
             await ads.FlushQueueAsync();
-            Assert.Contains("click_join", File.ReadAllText(Path.Combine(AppSettings.Directory, "ads-queue.json")));
+            // The background flush that Report started may be rewriting the file at this moment.
+            for (var i = 0; i < 20 && !QueueFile().Contains("click_join"); i++) await Task.Delay(50);
+            Assert.Contains("click_join", QueueFile());
         }
         finally
         {
@@ -42,13 +50,13 @@ public class AdServiceTests
         }
 
         // A flush that Report started in the background may still write the failed queue back.
-        for (var i = 0; i < 20 && File.ReadAllText(Path.Combine(AppSettings.Directory, "ads-queue.json")).Contains("click_join"); i++)
+        for (var i = 0; i < 40 && QueueFile() != "[]"; i++)
         {
             await ads.FlushQueueAsync();
             await Task.Delay(50);
         }
 
         Assert.Contains(CatalogServer.AdEvents, e => e["eventType"]!.GetValue<string>() == "click_join");
-        Assert.DoesNotContain("click_join", File.ReadAllText(Path.Combine(AppSettings.Directory, "ads-queue.json")));
+        Assert.Equal("[]", QueueFile());
     }
 }

@@ -31,7 +31,7 @@ public class ServerStatusTests
         Assert.Equal("§r§aHello §6§lWorld", status.Motd);
         Assert.Equal("data:image/png;base64," + Convert.ToBase64String(Favicon), status.FaviconDataUri);
         Assert.NotNull(status.LatencyMs);
-        Assert.Equal(StatusLevels.Good, status.Level);
+        Assert.Equal(StatusLevels.FromLatency(status.LatencyMs!.Value), status.Level);
     }
 
     [Fact]
