@@ -252,6 +252,7 @@ public sealed class GameInstallationService
         if (string.IsNullOrWhiteSpace(version))
         {
             var service = new GameInstallationService();
+            service.SetDownloadSource(mirror);
             version = (loader == "Forge" ? await service.GetForgeVersionsAsync(gameVersion).ConfigureAwait(false) : await service.GetNeoForgeVersionsAsync(gameVersion).ConfigureAwait(false))
                 .FirstOrDefault() ?? throw new InvalidOperationException($"{loader} 没有适配 {gameVersion} 的版本");
         }

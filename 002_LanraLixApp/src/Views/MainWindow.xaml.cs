@@ -655,7 +655,7 @@ public partial class MainWindow
         var preferred = _session.Store.GetPreferredRoute(entry.Id);
         DetailAddressList.ItemsSource = entry.AllAddresses
             .Select((address, index) => new ViewModels.ServerAddressItem(entry.Id, address, index == 0,
-                string.Equals(preferred, new ViewModels.ServerAddressItem(entry.Id, address, false, false).EndPoint, StringComparison.OrdinalIgnoreCase)))
+                string.Equals(preferred, address.Port == 25565 ? address.Host : $"{address.Host}:{address.Port}", StringComparison.OrdinalIgnoreCase)))
             .ToList();
         if (_latency.Get(entry.Id) is { } cached && DetailAddressList.ItemsSource is List<ViewModels.ServerAddressItem> { Count: > 0 } lines)
             lines[0].StatusText = $"{StatusLevels.DisplayName(cached.Level)}（上次 {cached.Milliseconds?.ToString() ?? "-"} ms）";
