@@ -142,9 +142,9 @@ public class InstallProgressWatcherTests
         watcher.Start("正在准备安装");
         watcher.ReportExternal(new InstallProgress("下载游戏文件", 30));
         game.Write("libraries/a.jar", new byte[2048]);
-        await Task.Delay(300);
+        for (var i = 0; i < 60 && !reports.Any(r => r.FileDone == 2048); i++) await Task.Delay(50);
         watcher.SetOpaqueMode(true);
-        await Task.Delay(100);
+        await Task.Delay(200);
         var quietFrom = reports.Count;
         await Task.Delay(200);
         watcher.ReportOpaqueStep("正在用 OptiFine 安装器注入", TimeSpan.FromSeconds(75));
