@@ -82,13 +82,13 @@ public sealed class GameFileDownloader
             await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                if (await IsCurrentAsync(file, cancellationToken).ConfigureAwait(false))
+                if (await IsCurrentAsync(file.Path, file.Sha1, file.Size, cancellationToken).ConfigureAwait(false))
                 {
                     Interlocked.Increment(ref skipped);
                 }
                 else
                 {
-                    await FetchAsync(file, useMirror, cancellationToken).ConfigureAwait(false);
+                    await FetchAsync(file.Path, Source(file.Url, useMirror), file.Sha1, cancellationToken).ConfigureAwait(false);
                     Interlocked.Increment(ref downloaded);
                 }
             }
@@ -178,9 +178,9 @@ public sealed class GameFileDownloader
         if (assetIndexId != null && assetIndexUrl != null)
         {
             var indexFile = new FileTask(Path.Combine(gameRoot, "assets", "indexes", assetIndexId + ".json"), assetIndexUrl, assetIndexSha1, 0);
-            if (!await IsCurrentAsync(indexFile, cancellationToken).ConfigureAwait(false))
+            if (!await IsCurrentAsync(indexFile.Path, indexFile.Sha1, 0, cancellationToken).ConfigureAwait(false))
             {
-                await FetchAsync(indexFile, useMirror, cancellationToken).ConfigureAwait(false);
+                await FetchAsync(indexFile.Path, Source(indexFile.Url, useMirror), indexFile.Sha1, cancellationToken).ConfigureAwait(false);
             }
 
             using var index = JsonDocument.Parse(await NetCompat.ReadAllTextAsync(indexFile.Path, cancellationToken).ConfigureAwait(false));
@@ -202,35 +202,37 @@ public sealed class GameFileDownloader
         return files;
     }
 
-    private static async Task<bool> IsCurrentAsync(FileTask file, CancellationToken cancellationToken)
+    /// <summary>文件已存在且 SHA-1 相符（没有 SHA-1 时大小相符或大小未知）。</summary>
+    internal static async Task<bool> IsCurrentAsync(string path, string? sha1, long size, CancellationToken cancellationToken)
     {
-        if (!File.Exists(file.Path))
+        if (!File.Exists(path))
         {
             return false;
         }
 
-        if (string.IsNullOrWhiteSpace(file.Sha1))
+        if (string.IsNullOrWhiteSpace(sha1))
         {
-            return file.Size <= 0 || new FileInfo(file.Path).Length == file.Size;
+            return size <= 0 || new FileInfo(path).Length == size;
         }
 
-        using var stream = File.OpenRead(file.Path);
-        return string.Equals(await NetCompat.Sha1HexAsync(stream, cancellationToken).ConfigureAwait(false), file.Sha1, StringComparison.OrdinalIgnoreCase);
+        using var stream = File.OpenRead(path);
+        return string.Equals(await NetCompat.Sha1HexAsync(stream, cancellationToken).ConfigureAwait(false), sha1, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static async Task FetchAsync(FileTask file, bool useMirror, CancellationToken cancellationToken)
+    /// <summary>下载到 path；给了 SHA-1 时先校验，不符则抛 InvalidDataException、不落盘。</summary>
+    internal static async Task FetchAsync(string path, string url, string? sha1, CancellationToken cancellationToken)
     {
-        var bytes = await NetCompat.GetByteArrayAsync(Http, Source(file.Url, useMirror), cancellationToken).ConfigureAwait(false);
-        if (!string.IsNullOrWhiteSpace(file.Sha1)
-            && !string.Equals(Convert.ToHexStringLower(System.Security.Cryptography.SHA1.HashData(bytes)), file.Sha1, StringComparison.OrdinalIgnoreCase))
+        var bytes = await NetCompat.GetByteArrayAsync(Http, url, cancellationToken).ConfigureAwait(false);
+        if (!string.IsNullOrWhiteSpace(sha1)
+            && !string.Equals(Convert.ToHexStringLower(System.Security.Cryptography.SHA1.HashData(bytes)), sha1, StringComparison.OrdinalIgnoreCase))
         {
-            throw new InvalidDataException("SHA-1 不匹配");
+            throw new InvalidDataException(Path.GetFileName(path) + " 的 SHA-1 不匹配");
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(file.Path)!);
-        var temp = file.Path + ".part";
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var temp = path + ".part";
         await NetCompat.WriteAllBytesAsync(temp, bytes, cancellationToken).ConfigureAwait(false);
-        NetCompat.MoveFile(temp, file.Path, overwrite: true);
+        NetCompat.MoveFile(temp, path, overwrite: true);
     }
 
     internal static string? Text(JsonElement element, string name)

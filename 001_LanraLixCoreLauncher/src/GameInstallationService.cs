@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -228,15 +227,8 @@ public sealed class GameInstallationService
             throw new InvalidOperationException($"版本列表里没有 {gameVersion}");
         }
 
-        var bytes = await NetCompat.GetByteArrayAsync(GameFileDownloader.Http, GameFileDownloader.Source(entry.GetProperty("url").GetString()!, mirror), token).ConfigureAwait(false);
-        var sha1 = GameFileDownloader.Text(entry, "sha1");
-        if (sha1 != null && !string.Equals(Convert.ToHexStringLower(SHA1.HashData(bytes)), sha1, StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InvalidDataException($"{gameVersion}.json 的 SHA-1 不匹配");
-        }
-
-        var versionDir = Directory.CreateDirectory(Path.Combine(gameRoot, "versions", gameVersion)).FullName;
-        await NetCompat.WriteAllBytesAsync(Path.Combine(versionDir, gameVersion + ".json"), bytes, token).ConfigureAwait(false);
+        await GameFileDownloader.FetchAsync(Path.Combine(gameRoot, "versions", gameVersion, gameVersion + ".json"),
+            GameFileDownloader.Source(entry.GetProperty("url").GetString()!, mirror), GameFileDownloader.Text(entry, "sha1"), token).ConfigureAwait(false);
         var files = await new GameFileDownloader().DownloadAsync(gameVersion, gameRoot, mirror, 8, progress, token).ConfigureAwait(false);
         if (!files.Success)
         {

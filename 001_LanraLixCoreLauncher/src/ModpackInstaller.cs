@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -90,8 +89,7 @@ public sealed class ModpackInstaller(GameInstallationService installation, ICurs
                     continue;
                 }
 
-                if (File.Exists(target) && file.Sha1 != null
-                    && string.Equals(Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(target))), file.Sha1, StringComparison.OrdinalIgnoreCase))
+                if (file.Sha1 != null && await GameFileDownloader.IsCurrentAsync(target, file.Sha1, 0, cancellationToken).ConfigureAwait(false))
                 {
                     skipped++;
                     continue;
@@ -99,14 +97,7 @@ public sealed class ModpackInstaller(GameInstallationService installation, ICurs
 
                 try
                 {
-                    var bytes = await NetCompat.GetByteArrayAsync(GameFileDownloader.Http, file.DownloadUrl, cancellationToken).ConfigureAwait(false);
-                    if (file.Sha1 != null && !string.Equals(Convert.ToHexStringLower(SHA1.HashData(bytes)), file.Sha1, StringComparison.OrdinalIgnoreCase))
-                    {
-                        throw new InvalidDataException("SHA-1 不匹配");
-                    }
-
-                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                    await NetCompat.WriteAllBytesAsync(target, bytes, cancellationToken).ConfigureAwait(false);
+                    await GameFileDownloader.FetchAsync(target, file.DownloadUrl, file.Sha1, cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or InvalidDataException or IOException)
                 {
