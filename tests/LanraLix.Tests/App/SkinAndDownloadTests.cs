@@ -42,9 +42,8 @@ public class SkinAndDownloadTests
         var second = new DownloadTask("Sodium", [new DownloadStep(DownloadCategory.模组, "Sodium")]);
         first.Steps[0].Status = DownloadStatus.下载中;
 
-        manager.Enqueue(first, async (progress, token) =>
+        manager.Enqueue(first, async (_, token) =>
         {
-            progress.Report(new InstallProgress("正在下载 Iris", 40, File: "iris.jar"));
             await release.Task.WaitAsync(token);
             return (true, "完成");
         });
