@@ -25,8 +25,9 @@ public static class CatalogServer
 
     public static int Revision { get; private set; }
 
-    /// <summary>The keys that requests may carry in X-Client-Key.</summary>
-    public static HashSet<string> ClientKeys { get; } = ["stand-in-client-key"];
+    /// <summary>The keys that requests may carry in X-Client-Key: those the App ships (CatalogApiClient and
+    /// AdService send the first, the CurseForge resolver AppInfo.CatalogClientKey).</summary>
+    public static HashSet<string> ClientKeys { get; } = ["YOUR_CLIENT_KEY", "<catalog-client-key>"];
 
     /// <summary>CurseForge "projectId/fileId" → the file's name; the files are served by edge.forgecdn.net.</summary>
     public static readonly IReadOnlyDictionary<string, string> CurseFiles = new Dictionary<string, string>

@@ -20,9 +20,6 @@ public static class Stubs
     internal static void Start()
     {
         Internet = StubInternet.StartAsync(Path.Combine(Folder, "internet")).GetAwaiter().GetResult();
-        // The catalog stand-in is configured with the client keys the App ships.
-        CatalogServer.ClientKeys.Add("YOUR_CLIENT_KEY");
-        CatalogServer.ClientKeys.Add(LanraLix.App.Services.AppInfo.CatalogClientKey);
         Set("HTTPS_PROXY", Internet.ProxyUrl);
         Set("SSL_CERT_FILE", Internet.Certificates.CaPath);
         Set("JAVA_HOME", AdoptiumHost.JdkFolder);

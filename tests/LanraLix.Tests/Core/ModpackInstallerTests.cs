@@ -8,7 +8,7 @@ namespace LanraLix.Tests.Core;
 public class ModpackInstallerTests
 {
     private static ModpackInstaller Installer() => new(new GameInstallationService(),
-        new ServerCurseForgeResolver(Stubs.Internet.CatalogEndpoint, "stand-in-client-key"));
+        new ServerCurseForgeResolver(Stubs.Internet.CatalogEndpoint, LanraLix.App.Services.AppInfo.CatalogClientKey));
 
     private static string Zip(TempFolder dir, params (string Name, string Text)[] entries)
     {
