@@ -15,8 +15,8 @@ namespace LanraLix.Core.Launcher;
 /// </summary>
 public static class MicrosoftAuth
 {
-    /// <summary>微软 OAuth 应用的 Application (client) ID。</summary>
-    public const string ClientId = "00000000-0000-0000-0000-000000000000";
+    /// <summary>微软 OAuth 应用的 Application (client) ID；App 的 MicrosoftClientId 设置填了时换成它。</summary>
+    public static string ClientId { get; set; } = "00000000-0000-0000-0000-000000000000";
     private const string Scope = "XboxLive.signin offline_access";
 
     private const string DeviceCodeUrl = "https://login.microsoftonline.com/consumers/oauth2/v2.0/devicecode";

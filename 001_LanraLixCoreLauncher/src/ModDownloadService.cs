@@ -152,7 +152,7 @@ public sealed class ModDownloadService
             var versionText = string.IsNullOrWhiteSpace(versionNumber) ? string.Empty : "（" + versionNumber + "）";
             return ModInstallOutcome.Ok(targetPath, "已下载 " + fileName + versionText + " → " + modsDirectory);
         }
-        catch (Exception exception) { return ModInstallOutcome.Fail("模组下载失败：" + exception.Message); }
+        catch (Exception exception) when (!cancellationToken.IsCancellationRequested) { return ModInstallOutcome.Fail("模组下载失败：" + exception.Message); }
     }
 
     /// <summary>把 UI 里的加载器名（Fabric / Forge …）映射成 Modrinth loaders category。</summary>

@@ -41,6 +41,7 @@ namespace LanraLix.App.Services
             // Subscribed after Tips is created; remote catalog updates trigger a tips reload.
             RemoteCatalog.TipsUpdated += Tips.Reload;
             Installation.SetDownloadSource(Settings.UseMirror);
+            if (!string.IsNullOrWhiteSpace(Settings.MicrosoftClientId)) MicrosoftAuth.ClientId = Settings.MicrosoftClientId;
 
             // Offline accounts are filtered out whenever the edition disallows offline login, so
             // they can never be restored or selected.
@@ -253,7 +254,7 @@ namespace LanraLix.App.Services
         public void AddAccount(AccountProfile profile)
         {
             // Setting CurrentAccount fires AccountChanged and persists the selection.
-            AccountList = Accounts.Upsert(profile).ToList();
+            AccountList = Accounts.Upsert(profile).Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线).ToList();
             CurrentAccount = profile;
         }
 
@@ -272,13 +273,13 @@ namespace LanraLix.App.Services
         /// <summary>登出：同步内存列表与 CurrentAccount。</summary>
         public void SignOutAccount(AccountProfile profile)
         {
-            AccountList = Accounts.SignOut(profile).ToList();
+            AccountList = Accounts.SignOut(profile).Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线).ToList();
             SyncCurrentAfterChange(profile);
         }
 
         public void RemoveAccount(AccountProfile profile)
         {
-            AccountList = Accounts.Remove(profile).ToList();
+            AccountList = Accounts.Remove(profile).Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线).ToList();
             SyncCurrentAfterChange(profile);
         }
 

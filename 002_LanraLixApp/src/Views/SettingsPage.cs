@@ -462,7 +462,7 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
 
     private void OnSubmitServer(object sender, System.Windows.RoutedEventArgs e)
     {
-        const string advertiserUrl = "http://203.0.113.10/advertiser/";
+        var advertiserUrl = new System.Uri(new System.Uri(this._session.Settings.CatalogEndpoint), "/advertiser/").ToString();
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(advertiserUrl) { UseShellExecute = true });

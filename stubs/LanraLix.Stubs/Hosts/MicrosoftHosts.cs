@@ -16,10 +16,14 @@ public static class MicrosoftHosts
     private static readonly ConcurrentDictionary<string, (string UserCode, bool Approved)> DeviceCodes = new();
     private static readonly ConcurrentDictionary<string, string> Tokens = new();
 
+    /// <summary>The client_id of the last device-code or token request.</summary>
+    public static string? LastClientId { get; private set; }
+
     public static void Map(WebApplication app)
     {
-        app.MapPost("/consumers/oauth2/v2.0/devicecode", () =>
+        app.MapPost("/consumers/oauth2/v2.0/devicecode", (HttpRequest request) =>
         {
+            LastClientId = request.Form["client_id"].ToString();
             var device = NewToken("device");
             var userCode = Random.Shared.Next(100000, 999999).ToString();
             DeviceCodes[device] = (userCode, false);
@@ -42,6 +46,7 @@ public static class MicrosoftHosts
         app.MapPost("/consumers/oauth2/v2.0/token", (HttpRequest request) =>
         {
             var form = request.Form;
+            LastClientId = form["client_id"].ToString();
             switch (form["grant_type"].ToString())
             {
                 case "urn:ietf:params:oauth:grant-type:device_code":

@@ -83,4 +83,22 @@ public class SkinAndDownloadTests
         Assert.Equal((DownloadStatus.失败, "整合包格式不对", DownloadStatus.失败), (failing.Status, failing.Message, failing.Steps[0].Status));
         Assert.Equal((DownloadStatus.已取消, "已取消"), (cancelled.Status, cancelled.Message));
     }
+
+    [Fact]
+    public async Task A_running_mod_download_that_is_cancelled_ends_cancelled()
+    {
+        using var dir = new TempFolder();
+        var manager = new DownloadManager();
+        var task = new DownloadTask("模组 Sodium", [new DownloadStep(DownloadCategory.模组, "Sodium") { Status = DownloadStatus.下载中 }]);
+
+        // As ModDownloadWindow queues it; the user cancels once the download has begun.
+        manager.Enqueue(task, async (_, token) =>
+        {
+            var outcome = await new ModDownloadService().DownloadAsync("AANobbMI", "1.20.1", "Fabric", dir.Path, new SyncProgress<InstallProgress>(_ => manager.Cancel(task)), token);
+            return (outcome.Success, outcome.Message);
+        });
+
+        Assert.False(await task.Completion);
+        Assert.Equal((DownloadStatus.已取消, "已取消"), (task.Status, task.Message));
+    }
 }
