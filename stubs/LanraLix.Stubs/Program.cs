@@ -7,8 +7,9 @@ await using var internet = await StubInternet.StartAsync(folder);
 
 // The catalog gets the servers, tips and heat of catalog-seed.json; its server at 127.0.0.1 is
 // played by a game-server stand-in started here, whose favicon is also its catalog icon.
+const int playersOnline = 3, playersMax = 20;
 var favicon = MojangHosts.Skin(MicrosoftHosts.PlayerUuid);
-using var game = new GameServer(new JsonObject { ["text"] = "本机测试服", ["color"] = "green" }, online: 3, max: 20, favicon: favicon);
+using var game = new GameServer(new JsonObject { ["text"] = "本机测试服", ["color"] = "green" }, online: playersOnline, max: playersMax, favicon: favicon);
 var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "catalog-seed.json")))!;
 CatalogServer.Tips.AddRange(seed["tips"]!.AsArray().Select(t => t!.GetValue<string>()));
 foreach (var (id, score) in seed["heat"]!.AsObject())
@@ -25,8 +26,8 @@ foreach (var server in seed["servers"]!.AsArray().Select(s => s!.AsObject()))
         CatalogServer.Icons[id] = favicon;
         CatalogServer.Statuses[id] = new JsonObject
         {
-            ["id"] = id, ["online"] = true, ["level"] = "good", ["playersOnline"] = 3, ["playersMax"] = 20,
-            ["versionText"] = "1.20.1", ["sampledAt"] = DateTimeOffset.UtcNow, ["motd"] = "本机测试服",
+            ["id"] = id, ["online"] = true, ["level"] = "good", ["playersOnline"] = playersOnline, ["playersMax"] = playersMax,
+            ["versionText"] = server["version"]!.DeepClone(), ["sampledAt"] = DateTimeOffset.UtcNow, ["motd"] = server["name"]!.DeepClone(),
         };
     }
 

@@ -43,9 +43,7 @@ namespace LanraLix.App.Services
             Installation.SetDownloadSource(Settings.UseMirror);
             if (!string.IsNullOrWhiteSpace(Settings.MicrosoftClientId)) MicrosoftAuth.ClientId = Settings.MicrosoftClientId;
 
-            // Offline accounts are filtered out whenever the edition disallows offline login, so
-            // they can never be restored or selected.
-            AccountList = Accounts.Load().Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线).ToList();
+            AccountList = Selectable(Accounts.Load());
             // Setting CurrentAccount and CurrentVersionId below would otherwise call
             // PersistSelection and overwrite saved values during restore.
             _suppressPersist = true;
@@ -254,7 +252,7 @@ namespace LanraLix.App.Services
         public void AddAccount(AccountProfile profile)
         {
             // Setting CurrentAccount fires AccountChanged and persists the selection.
-            AccountList = Accounts.Upsert(profile).Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线).ToList();
+            AccountList = Selectable(Accounts.Upsert(profile));
             CurrentAccount = profile;
         }
 
@@ -263,23 +261,28 @@ namespace LanraLix.App.Services
         {
             // Applies the same offline filter as the constructor; CurrentAccount is not
             // re-validated here.
-            AccountList = Accounts.Load()
-                .Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线)
-                .ToList();
+            AccountList = Selectable(Accounts.Load());
         }
+
+        /// <summary>
+        /// Offline accounts are filtered out whenever the edition disallows offline login, so they
+        /// can never be restored or selected.
+        /// </summary>
+        private static List<AccountProfile> Selectable(IEnumerable<AccountProfile> accounts)
+            => accounts.Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线).ToList();
 
         public void SwitchAccount(AccountProfile profile) => CurrentAccount = profile;
 
         /// <summary>登出：同步内存列表与 CurrentAccount。</summary>
         public void SignOutAccount(AccountProfile profile)
         {
-            AccountList = Accounts.SignOut(profile).Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线).ToList();
+            AccountList = Selectable(Accounts.SignOut(profile));
             SyncCurrentAfterChange(profile);
         }
 
         public void RemoveAccount(AccountProfile profile)
         {
-            AccountList = Accounts.Remove(profile).Where(a => AppEdition.AllowsOfflineLogin || a.Kind != AccountKind.离线).ToList();
+            AccountList = Selectable(Accounts.Remove(profile));
             SyncCurrentAfterChange(profile);
         }
 
