@@ -136,8 +136,7 @@ public sealed class AdService
             Nonce = nonce,
             Sign = Sign(item.CampaignId, item.Slot, eventType, timestamp, nonce),
         };
-        lock (_fileGate) { _queue.Add(ev); }
-        SaveFile(_queuePath, _queue);
+        lock (_fileGate) { _queue.Add(ev); SaveFile(_queuePath, _queue); }
         _ = FlushQueueAsync();
     }
 
@@ -165,8 +164,8 @@ public sealed class AdService
             }
         }
         // Events reported while this flush was sending are not in the snapshot and stay queued.
-        lock (_fileGate) { _queue = remaining.Concat(_queue.Where(e => !snapshot.Contains(e))).ToList(); }
-        SaveFile(_queuePath, _queue);
+        // Written under the gate, so that overlapping flushes can't leave an older queue in the file.
+        lock (_fileGate) { _queue = remaining.Concat(_queue.Where(e => !snapshot.Contains(e))).ToList(); SaveFile(_queuePath, _queue); }
     }
 
     /// <summary>与服务端约定：HMAC-SHA256(key, "campaignId|slot|eventType|deviceId|timestamp|nonce")。</summary>
