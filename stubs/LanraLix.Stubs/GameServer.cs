@@ -36,6 +36,11 @@ public sealed class GameServer : IDisposable
     /// <summary>The host the last handshake named.</summary>
     public string? LastHandshakeHost { get; private set; }
 
+    private int _statusRequests;
+
+    /// <summary>How many status requests were answered.</summary>
+    public int StatusRequests => _statusRequests;
+
     private async Task AcceptAsync()
     {
         while (true)
@@ -67,6 +72,7 @@ public sealed class GameServer : IDisposable
                 var hostLength = ReadVarInt(handshake);
                 LastHandshakeHost = Encoding.UTF8.GetString(handshake.ToArray(), (int)handshake.Position, hostLength);
                 await ReadPacketAsync(stream);
+                Interlocked.Increment(ref _statusRequests);
                 var json = Encoding.UTF8.GetBytes(_status);
                 var response = new MemoryStream();
                 WriteVarInt(response, 0x00);

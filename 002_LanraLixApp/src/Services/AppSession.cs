@@ -177,6 +177,13 @@ namespace LanraLix.App.Services
 
         public Ads.AdService Ads { get; }
 
+        /// <summary>首页热门列表与服务器详情共用的状态查询，二者共享缓存。</summary>
+        public Core.Networking.ServerStatusProvider Status { get; } = new();
+
+        /// <summary>按设置查询服务器状态：关闭查询时不发 Ping、返回 null；结果按缓存时长复用。</summary>
+        public async System.Threading.Tasks.Task<ServerStatus?> QueryStatusAsync(ServerEntry entry)
+            => Settings.EnableQuery ? await Status.QueryAsync(entry, System.TimeSpan.FromSeconds(Settings.CacheSeconds)) : null;
+
         // === 会话状态（使用时写入）===
 
         /// <summary>全部账户列表。</summary>

@@ -37,7 +37,6 @@ namespace LanraLix.App.Views
 
         private readonly AppSession _session = AppSession.Current;
         private readonly SkinService _skins = new();
-        private readonly ServerStatusProvider _statusProvider = new();
         private readonly DispatcherTimer _tipTimer = new() { Interval = TimeSpan.FromSeconds(10) };
 
         private bool _busy;
@@ -485,8 +484,7 @@ namespace LanraLix.App.Views
                 if (item.IsAd) continue;
                 try
                 {
-                    var status = await _statusProvider.QueryAsync(item.Entry);
-                    item.ApplyIcon(status);
+                    if (await _session.QueryStatusAsync(item.Entry) is { } status) item.ApplyIcon(status);
                 }
                 catch { /* 逐项失败时保留默认占位 */ }
             }

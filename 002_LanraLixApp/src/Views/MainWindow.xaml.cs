@@ -513,7 +513,10 @@ public partial class MainWindow
 {
     private readonly AppSession _session = AppSession.Current;
     private readonly LocalLatencyCache _latency = new();
+    private readonly System.Windows.Forms.NotifyIcon _tray = new() { Icon = System.Drawing.SystemIcons.Application, Visible = true };
     private ServerEntry? _detailEntry;
+    /// <summary>托盘菜单「退出」置位：这次关闭真正结束程序，不再缩到托盘。</summary>
+    private bool _exiting;
 
     public MainWindow()
     {
@@ -521,6 +524,18 @@ public partial class MainWindow
         DownloadList.ItemsSource = DownloadManager.Current.Tasks;
         Launcher.HintChanged += text => HintText.Text = text;
         Settings.LauncherReloadRequested += () => Launcher.ReloadFromSettings();
+        _tray.Text = Title;
+        _tray.MouseClick += (_, e) => { if (e.Button == System.Windows.Forms.MouseButtons.Left) ShowFromTray(); };
+        _tray.ContextMenuStrip = new System.Windows.Forms.ContextMenuStrip();
+        _tray.ContextMenuStrip.Items.Add("退出", null, (_, _) => { _exiting = true; Close(); });
+        // The setting is read at each close, so 「保存」 applies it at once.
+        Closing += (_, e) =>
+        {
+            if (_exiting || !_session.Settings.TrayOnClose) return;
+            e.Cancel = true;
+            Hide();
+        };
+        Closed += (_, _) => _tray.Dispose();
         Loaded += async (_, _) =>
         {
             // The catalog is checked once at start; LauncherPage reloads its lists when an update
@@ -528,6 +543,13 @@ public partial class MainWindow
             await _session.RemoteCatalog.CheckAsync();
             if (AppEdition.ShowsAds && await _session.Ads.RefreshAsync()) Launcher.NotifyAdsUpdated();
         };
+    }
+
+    private void ShowFromTray()
+    {
+        Show();
+        if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+        Activate();
     }
 
     private void OnNavigate(object sender, RoutedEventArgs e)
@@ -664,8 +686,13 @@ public partial class MainWindow
         UpdateFavoriteButton();
         DetailPanel.Visibility = Visibility.Visible;
 
-        var status = await new LanraLix.Core.Networking.ServerStatusProvider().QueryAsync(entry);
+        var status = await _session.QueryStatusAsync(entry);
         if (_detailEntry != entry) return;
+        if (status is null)
+        {
+            DetailStatusText.Text = "服务器状态查询已关闭（可在设置中开启）";
+            return;
+        }
         DetailMotd.Motd = status.Motd;
         DetailStatusText.Text = status.IsOnline
             ? $"在线 {status.PlayersOnline}/{status.PlayersMax} · {status.VersionName} · {status.LatencyMs} ms"
@@ -738,12 +765,15 @@ public partial class MainWindow
     {
         var started = DateTime.Now;
         var handled = 0;
+        var toTray = _session.Settings.TrayAfterLaunch;
+        if (toTray) Hide();
         void OnExited()
         {
             if (Interlocked.Exchange(ref handled, 1) == 1) return;
             Dispatcher.InvokeAsync(() =>
             {
                 Launcher.ResetLaunchStatus();
+                if (toTray) ShowFromTray();
                 var code = process.ExitCode;
                 _ = _session.RemoteCatalog.ReportMetricAsync("play_time", (int)(DateTime.Now - started).TotalSeconds);
                 if (code == 0) return;

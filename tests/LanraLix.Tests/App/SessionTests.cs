@@ -1,5 +1,7 @@
+using System.Text.Json.Nodes;
 using LanraLix.App.Services;
 using LanraLix.Core.Launcher;
+using LanraLix.Core.Models;
 using LanraLix.Stubs;
 
 namespace LanraLix.Tests.App;
@@ -39,5 +41,40 @@ public class SessionTests
         await MicrosoftAuth.StartDeviceCodeAsync();
 
         Assert.Equal(settings.MicrosoftClientId, MicrosoftHosts.LastClientId);
+    }
+
+    [Fact]
+    public async Task With_status_queries_off_no_ping_is_sent()
+    {
+        using var server = new GameServer(JsonValue.Create("off"));
+        var session = AppSession.Current;
+        session.Settings.EnableQuery = false;
+
+        var status = await session.QueryStatusAsync(new ServerEntry { Address = "127.0.0.1", Port = server.Port });
+
+        Assert.Null(status);
+        Assert.Equal(0, server.StatusRequests);
+    }
+
+    [Fact]
+    public async Task A_status_is_reused_within_the_cache_time_and_pinged_again_with_none()
+    {
+        using var server = new GameServer(JsonValue.Create("cached"));
+        var session = AppSession.Current;
+        var entry = new ServerEntry { Address = "127.0.0.1", Port = server.Port };
+        session.Settings.EnableQuery = true;
+        session.Settings.CacheSeconds = 60;
+
+        var first = await session.QueryStatusAsync(entry);
+        var second = await session.QueryStatusAsync(new ServerEntry { Address = " 127.0.0.1 ", Port = server.Port });
+        var pingsWithinCacheTime = server.StatusRequests;
+        session.Settings.CacheSeconds = 0;
+        var third = await session.QueryStatusAsync(entry);
+
+        Assert.True(first!.IsOnline);
+        Assert.Same(first, second);
+        Assert.Equal(1, pingsWithinCacheTime);
+        Assert.True(third!.IsOnline);
+        Assert.Equal(2, server.StatusRequests);
     }
 }
