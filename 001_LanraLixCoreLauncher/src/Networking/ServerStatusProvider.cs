@@ -30,13 +30,14 @@ public sealed class ServerStatusProvider
             return ServerStatus.Offline;
         }
 
-        var key = $"{entry.Address.Trim()}:{entry.Port}";
+        var address = entry.Address.Trim();
+        var key = $"{address}:{entry.Port}";
         if (_cache.TryGetValue(key, out var cached) && DateTime.UtcNow - cached.At < cacheTime)
         {
             return cached.Status;
         }
 
-        var (host, port) = await _resolver.ResolveAsync(entry.Address.Trim(), entry.Port).ConfigureAwait(false);
+        var (host, port) = await _resolver.ResolveAsync(address, entry.Port).ConfigureAwait(false);
         var status = await _ping.QueryAsync(host, port, Timeout).ConfigureAwait(false);
         _cache[key] = (DateTime.UtcNow, status);
         return status;

@@ -178,11 +178,11 @@ namespace LanraLix.App.Services
         public Ads.AdService Ads { get; }
 
         /// <summary>首页热门列表与服务器详情共用的状态查询，二者共享缓存。</summary>
-        public Core.Networking.ServerStatusProvider Status { get; } = new();
+        private readonly Core.Networking.ServerStatusProvider _status = new();
 
         /// <summary>按设置查询服务器状态：关闭查询时不发 Ping、返回 null；结果按缓存时长复用。</summary>
         public async System.Threading.Tasks.Task<ServerStatus?> QueryStatusAsync(ServerEntry entry)
-            => Settings.EnableQuery ? await Status.QueryAsync(entry, System.TimeSpan.FromSeconds(Settings.CacheSeconds)) : null;
+            => Settings.EnableQuery ? await _status.QueryAsync(entry, System.TimeSpan.FromSeconds(Settings.CacheSeconds)) : null;
 
         // === 会话状态（使用时写入）===
 
