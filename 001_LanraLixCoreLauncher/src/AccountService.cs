@@ -27,7 +27,11 @@ public sealed class AccountService(string? storeDirectory = null)
 
     private string StorePath => Path.Combine(StoreDirectory, "accounts.dat");
 
-    public IReadOnlyList<AccountProfile> Load()
+    /// <param name="strict">
+    /// Set by the methods that save the list back: a store that exists but cannot be read now
+    /// (locked or denied) then throws instead of loading as empty, so saving can't overwrite it.
+    /// </param>
+    public IReadOnlyList<AccountProfile> Load(bool strict = false)
     {
         try
         {
@@ -37,10 +41,10 @@ public sealed class AccountService(string? storeDirectory = null)
             var encrypted = ProtectedData.Unprotect(File.ReadAllBytes(StorePath), null, DataProtectionScope.CurrentUser);
             return JsonSerializer.Deserialize<List<AccountProfile>>(encrypted, Options) ?? new List<AccountProfile>();
         }
-        catch (Exception)
+        catch (Exception exception) when (!strict || exception is not (IOException or UnauthorizedAccessException))
         {
-            // Any read, decrypt or parse failure yields an empty list, so the next Save will
-            // overwrite a store that could not be read.
+            // A decrypt or parse failure, or any failure outside a strict load, yields an empty
+            // list, so the next Save overwrites a store that can never be read.
             return Array.Empty<AccountProfile>();
         }
     }
@@ -92,7 +96,7 @@ public sealed class AccountService(string? storeDirectory = null)
 
     public IReadOnlyList<AccountProfile> Upsert(AccountProfile profile)
     {
-        var accounts = Load().ToList();
+        var accounts = Load(strict: true).ToList();
         // Name plus kind is the account key, with the name compared case-insensitively. "Steve"
         // and "steve" of the same kind replace each other, while an offline and a Microsoft
         // "Steve" coexist.
@@ -135,7 +139,7 @@ public sealed class AccountService(string? storeDirectory = null)
 
     public IReadOnlyList<AccountProfile> Remove(AccountProfile profile)
     {
-        var accounts = Load().ToList();
+        var accounts = Load(strict: true).ToList();
         accounts.RemoveAll(a => string.Equals(a.Name, profile.Name, StringComparison.OrdinalIgnoreCase) && a.Kind == profile.Kind);
         Save(accounts);
         return accounts;

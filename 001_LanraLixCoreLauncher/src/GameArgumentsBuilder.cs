@@ -107,7 +107,7 @@ namespace LanraLix.Core.Launcher
             string nativesDirectory = ResolveNativesDirectory();
             var warnings = new List<string>();
             var parts = new List<string>();
-            parts.Add(string.Format("-Xmn{0}M -Xmx{1}M", minMemoryMb, maxMemoryMb));
+            parts.Add(string.Format("-Xms{0}M -Xmx{1}M", minMemoryMb, maxMemoryMb));
             parts.Add(await BuildJvmSegmentAsync(account, nativesDirectory, launcherBrand, launcherVersion ?? DefaultLauncherVersion, warnings, cancellationToken).ConfigureAwait(false));
             parts.Add(BuildWindowSegment(windowWidth, windowHeight, fullScreen));
             parts.Add(BuildGameSegment(account, isVersionIsolation, versionTypePrefix));

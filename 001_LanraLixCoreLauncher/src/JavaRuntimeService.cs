@@ -603,11 +603,11 @@ public sealed class JavaRuntimeService
             return null;
         }
 
-        // A runtime counts as 64-bit unless its arch string contains "x86" without "64". "x86_64"
-        // and "amd64" give true, "x86" gives false, and an empty arch (no OS_ARCH line and no
-        // probe value) also gives true.
+        // A runtime counts as 64-bit unless its arch string contains "x86" without "64", or is the
+        // probe's data model "32". "x86_64" and "amd64" give true, "x86" gives false, and an empty
+        // arch (no OS_ARCH line and no probe value) also gives true.
         return new JavaRuntime(javaExe, bin, ParseMajorVersion(version), version,
-            Is64Bit: !NetCompat.Contains(arch, "x86", StringComparison.OrdinalIgnoreCase) || NetCompat.Contains(arch, "64", StringComparison.Ordinal));
+            Is64Bit: arch != "32" && (!NetCompat.Contains(arch, "x86", StringComparison.OrdinalIgnoreCase) || NetCompat.Contains(arch, "64", StringComparison.Ordinal)));
     }
 
     private static bool TryProbeVersion(string javaExe, out string version, out string arch)

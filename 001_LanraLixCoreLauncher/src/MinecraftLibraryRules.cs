@@ -160,7 +160,9 @@ public static class MinecraftLibraryRules
                 if (!natives.TryGetProperty(osKey, out var tpl) || tpl.ValueKind != JsonValueKind.String) continue;
                 var t = tpl.GetString();
                 if (string.IsNullOrEmpty(t)) continue;
-                yield return t;
+                // "${arch}" takes the system's bitness, as the launcher does when it unpacks the
+                // natives.
+                yield return t.Replace("${arch}", System.Environment.Is64BitOperatingSystem ? "64" : "32");
                 // Stops at the first OS key with a non-empty value, so at most one key comes from
                 // the "natives" block.
                 break;

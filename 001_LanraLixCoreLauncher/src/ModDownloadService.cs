@@ -70,6 +70,7 @@ public sealed class ModDownloadService
     /// <summary>按所选版本把模组 jar 下载到 mods 目录。</summary>
     public async Task<ModInstallOutcome> DownloadAsync(string projectId, string gameVersion, string loader, string modsDirectory, IProgress<InstallProgress>? progress = null, CancellationToken cancellationToken = default)
     {
+        string? partPath = null;
         try
         {
             progress?.Report(new InstallProgress("正在查询模组文件", 10));
@@ -109,7 +110,7 @@ public sealed class ModDownloadService
                 return ModInstallOutcome.Fail("模组文件信息不完整。");
 
             Directory.CreateDirectory(modsDirectory);
-            // An existing file with the same name is overwritten by File.Create.
+            // An existing file with the same name is replaced once the new one is complete.
             var targetPath = Path.Combine(modsDirectory, fileName);   // 若同名则覆盖（已下载的 jar）
             // The file name comes from the server's response, so Path.Combine could resolve
             // outside the mods folder (for example "..\x.jar" or an absolute path). Such names are
@@ -117,6 +118,9 @@ public sealed class ModDownloadService
             if (!IsInsideDirectory(modsDirectory, targetPath))
                 return ModInstallOutcome.Fail("模组文件名无效：" + fileName);
             progress?.Report(new InstallProgress("正在下载 " + fileName, 40));
+            // The jar is written beside its target and moved over it only once complete, so a
+            // broken or cancelled download never leaves a truncated jar in the mods folder.
+            partPath = targetPath + ".part";
             using (var download = await Http.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
             {
                 download.EnsureSuccessStatusCode();
@@ -125,7 +129,7 @@ public sealed class ModDownloadService
                 var written = 0L;
                 var lastReport = DateTime.UtcNow;
                 using (var source = await NetCompat.ReadAsStreamAsync(download.Content, cancellationToken).ConfigureAwait(false))
-                using (var target = File.Create(targetPath))
+                using (var target = File.Create(partPath))
                 {
                     int read;
                     while ((read = await NetCompat.ReadAsyncTask(source, buffer, cancellationToken).ConfigureAwait(false)) > 0)
@@ -148,11 +152,13 @@ public sealed class ModDownloadService
                     }
                 }
             }
+            NetCompat.MoveFile(partPath, targetPath, overwrite: true);
             progress?.Report(new InstallProgress("模组下载完成", 100));
             var versionText = string.IsNullOrWhiteSpace(versionNumber) ? string.Empty : "（" + versionNumber + "）";
             return ModInstallOutcome.Ok(targetPath, "已下载 " + fileName + versionText + " → " + modsDirectory);
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested) { return ModInstallOutcome.Fail("模组下载失败：" + exception.Message); }
+        finally { if (partPath != null) File.Delete(partPath); }
     }
 
     /// <summary>把 UI 里的加载器名（Fabric / Forge …）映射成 Modrinth loaders category。</summary>

@@ -50,7 +50,7 @@ namespace LanraLix.Core.Launcher
             var url = BuildAuthenticateUrl(baseUrl, serverId);
             using var content = new StringContent(BuildRequestBody(username, password), Encoding.UTF8, "application/json");
 
-            HttpResponseMessage response;
+            HttpResponseMessage? response = null;
             string body;
             try
             {
@@ -61,6 +61,7 @@ namespace LanraLix.Core.Launcher
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             {
+                response?.Dispose();
                 throw new InvalidOperationException(
                     $"连不上统一通行证服务器（{url}）：{ex.Message}", ex);
             }

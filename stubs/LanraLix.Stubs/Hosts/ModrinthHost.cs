@@ -1,7 +1,9 @@
 // api.modrinth.com and optifine.net stand-ins. Modrinth: search over a small project table with
 // the query and the project_type, versions and categories facets; a project's versions filtered
-// by game version and loader; the file downloads. OptiFine: the downloads page, the adloadx page
+// by game version and loader; the file downloads (a project listed in CutShort sends half its file
+// and drops the connection, as a broken download would). OptiFine: the downloads page, the adloadx page
 // that carries the key, and the downloadx file, which only answers with the right key.
+using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -30,6 +32,8 @@ public static class ModrinthHost
         new("NNAgCjsB", "entityculling", "Entity Culling", "mod", ["fabric", "forge"], ["1.20.1"], 30_000_000),
         new("HVnmMxH1", "complementary-reimagined", "Complementary Shaders", "shader", ["iris", "optifine"], ["1.20.1"], 20_000_000),
     ];
+
+    public static ConcurrentDictionary<string, bool> CutShort { get; } = new();
 
     public static byte[] OptiFineInstaller { get; } = InstallerJar(OptiFineVersionId, "1.20.1", "net.minecraft.launchwrapper.Launch");
 
@@ -74,7 +78,7 @@ public static class ModrinthHost
             var project = Projects.FirstOrDefault(p => p.Id == id);
             return project is null || !file.StartsWith(project.Slug + "-", StringComparison.Ordinal)
                 ? Results.NotFound()
-                : Results.Bytes(project.File, "application/java-archive");
+                : CutShort.ContainsKey(id) ? new HalfSent(project.File) : Results.Bytes(project.File, "application/java-archive");
         }).RequireHost("cdn.modrinth.com");
 
         app.MapGet("/downloads", () => Results.Content(
@@ -86,6 +90,19 @@ public static class ModrinthHost
         app.MapGet("/downloadx", (string f, string x) => f == OptiFineFile && x == OptiFineKey
             ? Results.Bytes(OptiFineInstaller, "application/java-archive")
             : Results.NotFound()).RequireHost("optifine.net");
+    }
+
+    /// <summary>Announces the whole file, sends half of it and drops the connection.</summary>
+    private sealed class HalfSent(byte[] file) : IResult
+    {
+        public async Task ExecuteAsync(HttpContext context)
+        {
+            context.Response.ContentLength = file.Length;
+            await context.Response.Body.WriteAsync(file.AsMemory(0, file.Length / 2));
+            await context.Response.Body.FlushAsync();
+            await Task.Delay(200);
+            context.Abort();
+        }
     }
 
     private static bool Matches(Project project, string facet)

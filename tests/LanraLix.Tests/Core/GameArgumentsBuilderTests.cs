@@ -17,7 +17,7 @@ public class GameArgumentsBuilderTests
         var line = string.Join(" ", args.Segments);
 
         Assert.Equal("net.fabricmc.loader.impl.launch.knot.KnotClient", args.MainClass);
-        Assert.Contains("-Xmx2048M", line);
+        Assert.Contains("-Xms512M -Xmx2048M", line);
         Assert.Contains("-DFabricMcEmu=net.minecraft.client.main.Main", line);
         Assert.EndsWith(Path.Combine("versions", "1.20.1", "1.20.1.jar"), args.ClientJarPath);
         var classpath = line.Split("-cp \"")[1].Split('"')[0].Split(';');

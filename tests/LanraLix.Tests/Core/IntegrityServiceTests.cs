@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using LanraLix.Core.Launcher;
 
 namespace LanraLix.Tests.Core;
@@ -31,6 +32,29 @@ public class IntegrityServiceTests
         Assert.Contains(report.Issues, i => i.Category == "库文件" && i.Target == GameFolder.LibraryPath && i.Reason == "文件缺失");
         Assert.Contains(report.Issues, i => i.Category == "资源" && i.Target == "minecraft/lang.json");
         Assert.Equal(2, log.Count(e => e.Kind == IntegrityLogKind.Fail));
+    }
+
+    [Fact]
+    public async Task A_natives_classifier_named_with_the_arch_placeholder_is_checked()
+    {
+        using var game = new GameFolder().WithVanilla();
+        var natives = new JsonObject { ["windows"] = "natives-${arch}", ["linux"] = "natives-${arch}", ["osx"] = "natives-${arch}" };
+        var classifier = "natives-" + (Environment.Is64BitOperatingSystem ? "64" : "32");
+        game.Write("versions/old/old.json", new JsonObject
+        {
+            ["id"] = "old",
+            ["inheritsFrom"] = GameFolder.Vanilla,
+            ["libraries"] = new JsonArray(new JsonObject
+            {
+                ["name"] = "org.lwjgl:lwjgl-platform:2.9.4",
+                ["natives"] = natives,
+                ["downloads"] = new JsonObject { ["classifiers"] = new JsonObject { [classifier] = new JsonObject { ["path"] = "org/lwjgl/platform-natives.jar", ["sha1"] = "00", ["size"] = 1 } } },
+            }),
+        }.ToJsonString());
+
+        var report = await new IntegrityService().CheckAsync(game.Root, "old");
+
+        Assert.Contains(report.Issues, i => i.Target == "org/lwjgl/platform-natives.jar" && i.Reason == "文件缺失");
     }
 
     [Fact]

@@ -58,12 +58,17 @@ public class JavaAndModDownloadTests
         var mods = Path.Combine(dir.Path, "mods");
 
         var entityCulling = await service.DownloadAsync("NNAgCjsB", "1.20.1", "Forge", mods);
+        ModrinthHost.CutShort["NNAgCjsB"] = true;
+        var broken = await service.DownloadAsync("NNAgCjsB", "1.20.1", "Forge", mods);
+        ModrinthHost.CutShort.TryRemove("NNAgCjsB", out _);
         var missing = await service.DownloadAsync("AANobbMI", "1.20.4", "Fabric", mods);
         var iris = await service.DownloadIrisAsync("1.20.1", "Fabric", mods);
         var optifine = await service.DownloadOptiFineAsync("1.20.1", dir.Path);
 
         Assert.True(entityCulling.Success, entityCulling.Message);
         Assert.Equal(ModrinthHost.Projects[3].File, File.ReadAllBytes(entityCulling.FilePath!));
+        Assert.False(broken.Success);
+        Assert.Equal(3, Directory.GetFiles(mods).Length);
         Assert.False(missing.Success);
         Assert.True(iris.Success, iris.Message);
         Assert.True(File.Exists(Path.Combine(mods, "iris-1.20.1.jar")));
