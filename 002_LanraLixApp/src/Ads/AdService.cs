@@ -33,6 +33,7 @@ public sealed class AdService
     private DateTimeOffset _lastAttempt = DateTimeOffset.MinValue;
     private readonly string _deviceId;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly SemaphoreSlim _flushGate = new(1, 1);
 
     public string SessionId { get; } = Guid.NewGuid().ToString("N");
 
@@ -116,7 +117,7 @@ public sealed class AdService
             _hidden.Add(new HiddenAd { CampaignId = item.CampaignId, Until = DateTimeOffset.Now.Add(HideLifetime) });
         }
         SaveFile(_hiddenPath, _hidden);
-        Report(item, "click_detail");
+        Report(item, "hide");
     }
 
     /// <summary>入队一条曝光/点击上报，后台尝试立即发送（失败由下次 FlushQueue 重试）。</summary>
@@ -142,30 +143,37 @@ public sealed class AdService
 
     public async Task FlushQueueAsync(CancellationToken token = default)
     {
-        List<QueuedAdEvent> snapshot;
-        lock (_fileGate) { snapshot = [.. _queue]; }
-        if (snapshot.Count == 0) { return; }
-        var remaining = new List<QueuedAdEvent>();
-        foreach (var item in snapshot)
+        // One flush at a time: a flush started while another is sending waits for it, so no
+        // event is sent twice.
+        await _flushGate.WaitAsync(token).ConfigureAwait(false);
+        try
         {
-            if (token.IsCancellationRequested) { remaining.Add(item); continue; }
-            try
+            List<QueuedAdEvent> snapshot;
+            lock (_fileGate) { snapshot = [.. _queue]; }
+            if (snapshot.Count == 0) { return; }
+            var remaining = new List<QueuedAdEvent>();
+            foreach (var item in snapshot)
             {
-                using var content = new StringContent(JsonSerializer.Serialize(item, Json), Encoding.UTF8, "application/json");
-                using var response = await _http.PostAsync("api/v1/ads/event", content, token).ConfigureAwait(false);
-                if (!response.IsSuccessStatusCode && (int)response.StatusCode >= 500)
+                if (token.IsCancellationRequested) { remaining.Add(item); continue; }
+                try
                 {
-                    remaining.Add(item); // 服务端暂时异常：保留重试；4xx 视为坏事件不再重试
+                    using var content = new StringContent(JsonSerializer.Serialize(item, Json), Encoding.UTF8, "application/json");
+                    using var response = await _http.PostAsync("api/v1/ads/event", content, token).ConfigureAwait(false);
+                    if (!response.IsSuccessStatusCode && (int)response.StatusCode >= 500)
+                    {
+                        remaining.Add(item); // 服务端暂时异常：保留重试；4xx 视为坏事件不再重试
+                    }
+                }
+                catch (Exception)
+                {
+                    remaining.Add(item); // 网络异常：保留
                 }
             }
-            catch (Exception)
-            {
-                remaining.Add(item); // 网络异常：保留
-            }
+            // Events reported while this flush was sending are not in the snapshot and stay queued.
+            // Written under the gate, so that a Report meanwhile can't leave an older queue in the file.
+            lock (_fileGate) { _queue = remaining.Concat(_queue.Where(e => !snapshot.Contains(e))).ToList(); SaveFile(_queuePath, _queue); }
         }
-        // Events reported while this flush was sending are not in the snapshot and stay queued.
-        // Written under the gate, so that overlapping flushes can't leave an older queue in the file.
-        lock (_fileGate) { _queue = remaining.Concat(_queue.Where(e => !snapshot.Contains(e))).ToList(); SaveFile(_queuePath, _queue); }
+        finally { _flushGate.Release(); }
     }
 
     /// <summary>与服务端约定：HMAC-SHA256(key, "campaignId|slot|eventType|deviceId|timestamp|nonce")。</summary>

@@ -102,17 +102,30 @@ public sealed class LocalStore
     public static LocalStore Load()
     {
         var store = new LocalStore();
-        // All three files share one try, so a corrupt earlier file stops the later ones from
-        // loading.
+        // Each file has its own try, so a corrupt file does not stop the others from loading
+        // (and from being kept by the next Save).
         try
         {
             if (File.Exists(FavoritesPath))
                 foreach (var id in JsonSerializer.Deserialize<List<string>>(File.ReadAllText(FavoritesPath), Options)
                                    ?? new List<string>())
                     store._favorites.Add(id);
+        }
+        catch
+        {
+            // 本地缓存损坏不应阻断启动
+        }
+        try
+        {
             if (File.Exists(HistoryPath))
                 store._history.AddRange(JsonSerializer.Deserialize<List<HistoryRecord>>(
                                              File.ReadAllText(HistoryPath), Options) ?? new List<HistoryRecord>());
+        }
+        catch
+        {
+        }
+        try
+        {
             if (File.Exists(RoutesPath))
                 foreach (var (id, endpoint) in JsonSerializer.Deserialize<Dictionary<string, string>>(
                                                 File.ReadAllText(RoutesPath), Options) ?? new())
@@ -120,7 +133,6 @@ public sealed class LocalStore
         }
         catch
         {
-            // 本地缓存损坏不应阻断启动
         }
         return store;
     }

@@ -187,9 +187,14 @@ public sealed class CatalogStore
                 var meta = JsonSerializer.Deserialize<CatalogMeta>(File.ReadAllText(MetaPath), Json);
                 if (meta != null)
                 {
-                    // A meta file with a blank device id keeps its revision but gets a new id;
-                    // that id is persisted only on the next Save.
-                    return string.IsNullOrWhiteSpace(meta.DeviceId) ? meta with { DeviceId = NewDeviceId() } : meta;
+                    // A meta file with a blank device id keeps its revision but gets a new id,
+                    // which is written at once so that the device keeps it.
+                    if (string.IsNullOrWhiteSpace(meta.DeviceId))
+                    {
+                        meta = meta with { DeviceId = NewDeviceId() };
+                        SaveMeta(meta);
+                    }
+                    return meta;
                 }
             }
         }

@@ -203,11 +203,13 @@ public sealed class DownloadManager : ObservableObject
         {
             task.Status = DownloadStatus.已取消;
             task.Message = "已取消";
+            foreach (var step in task.Steps.Where(s => s.Status == DownloadStatus.下载中)) step.Status = DownloadStatus.已取消;
         }
         catch (Exception ex)
         {
             task.Status = DownloadStatus.失败;
             task.Message = ex.Message;
+            foreach (var step in task.Steps.Where(s => s.Status == DownloadStatus.下载中)) step.Status = DownloadStatus.失败;
             App.LogLine($"后台下载失败：{task.Title} → {ex}");
         }
         finally

@@ -35,7 +35,13 @@ public sealed class DownloadStep(DownloadCategory category, string title) : Obse
     public string? CurrentFile
     {
         get => _currentFile;
-        set => SetProperty(ref _currentFile, value);
+        set
+        {
+            if (SetProperty(ref _currentFile, value))
+            {
+                OnPropertyChanged(nameof(CurrentFileText));
+            }
+        }
     }
 
     /// <summary>当前文件的下载进度，如"1.2MB/15.3MB"。</summary>
@@ -129,7 +135,14 @@ public sealed class CategoryProgress : ObservableObject
     public double Percentage
     {
         get => _percentage;
-        private set => SetProperty(ref _percentage, value);
+        private set
+        {
+            if (SetProperty(ref _percentage, value))
+            {
+                // DetailText shows the percentage while a step is active.
+                OnPropertyChanged(nameof(DetailText));
+            }
+        }
     }
 
     public int Total
@@ -140,6 +153,7 @@ public sealed class CategoryProgress : ObservableObject
             if (SetProperty(ref _total, value))
             {
                 OnPropertyChanged(nameof(IsVisible));
+                OnPropertyChanged(nameof(IsDone));
                 OnPropertyChanged(nameof(DetailText));
             }
         }

@@ -101,8 +101,8 @@ public sealed class HeatService
                 list.RemoveRange(0, list.Count - MaxEventsPerServer);
             }
         }
-        // Save runs outside the lock and takes its own snapshot, so every recorded event rewrites
-        // the whole file.
+        // Save takes its own snapshot and writes it under the lock, so every recorded event
+        // rewrites the whole file, newest last.
         Save();
     }
 
@@ -142,9 +142,9 @@ public sealed class HeatService
             lock (_gate)
             {
                 snapshot = _events.ToDictionary(kv => kv.Key, kv => kv.Value.ToList());
+                Directory.CreateDirectory(AppSettings.Directory);
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = true }));
             }
-            Directory.CreateDirectory(AppSettings.Directory);
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex)
         {

@@ -98,12 +98,12 @@ public sealed class LocalLatencyCache
             Dictionary<string, LocalLatencyEntry> snapshot;
             lock (_gate)
             {
-                // The copy is taken under the lock so that serialising runs without blocking Get
-                // and Set on other threads.
+                // The copy is taken and written under the lock, so that concurrent Sets write one
+                // after another and the newest snapshot lands last.
                 snapshot = new Dictionary<string, LocalLatencyEntry>(_entries, StringComparer.OrdinalIgnoreCase);
+                Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+                File.WriteAllText(_path, JsonSerializer.Serialize(snapshot, Json));
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            File.WriteAllText(_path, JsonSerializer.Serialize(snapshot, Json));
         }
         catch (Exception ex)
         {

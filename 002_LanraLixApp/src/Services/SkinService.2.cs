@@ -25,9 +25,11 @@ public sealed class SkinService
     private static readonly JsonSerializerOptions CacheOptions = new() { WriteIndented = true };
     /// <summary>
     /// Process-wide cache shared by every instance; loaded lazily from disk on first use and
-    /// rewritten in full on each save, with no locking around reads or writes.
+    /// rewritten in full on each save. Reads and saves hold CacheGate, since lookups for several
+    /// accounts resume on pool threads.
     /// </summary>
     private static Dictionary<string, CacheEntry>? _cache;
+    private static readonly object CacheGate = new();
 
     /// <summary>
     /// Found=false records a confirmed miss, so a missing player is not queried again until the
@@ -230,7 +232,12 @@ public sealed class SkinService
     private static bool TryGetCache(string key, out CacheEntry? entry)
     {
         entry = null;
-        if (!LoadCache().TryGetValue(key, out var hit) || hit is null)
+        CacheEntry? hit;
+        lock (CacheGate)
+        {
+            LoadCache().TryGetValue(key, out hit);
+        }
+        if (hit is null)
         {
             return false;
         }
@@ -249,12 +256,15 @@ public sealed class SkinService
     {
         try
         {
-            var cache = LoadCache();
-            cache[key] = entry;
-            Directory.CreateDirectory(Path.GetDirectoryName(CachePath)!);
-            // A write failure is only logged; the entry stays in memory, so it still applies for
-            // the rest of this run.
-            File.WriteAllText(CachePath, JsonSerializer.Serialize(cache, CacheOptions));
+            lock (CacheGate)
+            {
+                var cache = LoadCache();
+                cache[key] = entry;
+                Directory.CreateDirectory(Path.GetDirectoryName(CachePath)!);
+                // A write failure is only logged; the entry stays in memory, so it still applies
+                // for the rest of this run.
+                File.WriteAllText(CachePath, JsonSerializer.Serialize(cache, CacheOptions));
+            }
         }
         catch (Exception exception)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -48,7 +49,8 @@ namespace LanraLix.App.Services
                 gameStep.Status = DownloadStatus.下载中;
                 // The skip tests the plain game version folder only, so a leftover, partial folder
                 // with that name counts as installed.
-                if (!Directory.Exists(Path.Combine(versionsDir, plan.GameVersion)))
+                var gameExisted = Directory.Exists(Path.Combine(versionsDir, plan.GameVersion));
+                if (!gameExisted)
                 {
                     var o1 = await session.Installation.InstallWithFallbackAsync(
                         plan.GameVersion, "原版", null, session.GameRoot,
@@ -177,7 +179,12 @@ namespace LanraLix.App.Services
                         desired = ResolveAvailableName(session.GameRoot, wanted);
                         notes.Add($"「{wanted}」这个目录名已被占用");
                     }
-                    if (!GameInstallationService.TryRenameVersion(
+                    // A game folder that was there before may be shared by other versions, so it
+                    // stays, and the new name gets a version that inherits it.
+                    if (gameExisted && string.Equals(gameVersion, plan.GameVersion, StringComparison.OrdinalIgnoreCase))
+                        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(versionsDir, desired)).FullName, desired + ".json"),
+                            new JsonObject { ["id"] = desired, ["inheritsFrom"] = gameVersion }.ToJsonString());
+                    else if (!GameInstallationService.TryRenameVersion(
                         session.GameRoot, gameVersion, desired, out var renameError))
                         return (false, $"重命名失败：{renameError}", null);
                     gameVersion = desired;

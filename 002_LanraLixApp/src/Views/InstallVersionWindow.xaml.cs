@@ -20,6 +20,7 @@ public partial class InstallVersionWindow : Window
     private readonly AppSession _session = AppSession.Current;
     private readonly ModDownloadService _mods = new();
     private bool _loading;
+    private int _refreshes;
     private string? _unsuitableLoaderReason;
     private List<GameVersionInfo> _releases = [];
     private HashSet<string> _installed = new(StringComparer.OrdinalIgnoreCase);
@@ -134,9 +135,9 @@ public partial class InstallVersionWindow : Window
         // An empty version leaves both dependent lists as they are.
         if (gameVersion.Length == 0) return;
 
-        // The flag is raised while ItemsSource and SelectedIndex are reset, so the selection and
-        // text handlers that those changes fire return early instead of starting another refresh.
-        _loading = true;
+        // Each refresh takes a number. One that finds a newer number after waiting for a list
+        // leaves the boxes to the refresh for the version, loader or shader picked meanwhile.
+        var refresh = ++_refreshes;
         try
         {
             var loader = SelectedLoader;
@@ -155,6 +156,7 @@ public partial class InstallVersionWindow : Window
                     "Quilt" => await _session.Installation.GetQuiltLoaderVersionsAsync(gameVersion),
                     _ => await _session.Installation.GetFabricLoaderVersionsAsync(gameVersion)
                 };
+                if (refresh != _refreshes) return;
 
                 // 加载器 × 游戏版本（还要看 Java）直接不兼容 → 别让人选，装上就是坏的。
                 var java = TargetJava(gameVersion);
@@ -198,6 +200,7 @@ public partial class InstallVersionWindow : Window
                 // including none, falls back to Fabric and the status text warns about it.
                 var irisLoader = loader is "Fabric" or "NeoForge" ? loader : "Fabric";
                 var versions = await _mods.GetProjectVersionsAsync("iris", gameVersion, irisLoader);
+                if (refresh != _refreshes) return;
                 ShaderVersionBox.ItemsSource = versions;
                 ShaderVersionBox.IsEnabled = versions.Count > 0;
                 ShaderVersionBox.SelectedIndex = versions.Count > 0 ? 0 : -1;
@@ -219,10 +222,6 @@ public partial class InstallVersionWindow : Window
         catch (Exception ex)
         {
             StatusText.Text = "获取可用版本失败：" + ex.Message;
-        }
-        finally
-        {
-            _loading = false;
         }
     }
 

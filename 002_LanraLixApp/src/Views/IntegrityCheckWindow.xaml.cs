@@ -87,7 +87,7 @@ namespace LanraLix.App.Views
                 var report = await _integrity.CheckAsync(_session.GameRoot, versionId, progress, _cancellation.Token);
                 AppendLog(new IntegrityLogEntry(IntegrityLogKind.Header, "检查结果"));
                 AppendLog(new IntegrityLogEntry(report.IsHealthy ? IntegrityLogKind.Pass : IntegrityLogKind.Fail,
-                    report.IsHealthy ? "✓ " + versionId + " 完整性检查通过" : "✗ " + versionId + " 存在问题"));
+                    report.IsHealthy ? versionId + " 完整性检查通过" : versionId + " 存在问题"));
                 AppendLog(new IntegrityLogEntry(IntegrityLogKind.Info, report.Summary));
                 _lastResultText = BuildResultText(versionId, report);
                 CopyResultButton.IsEnabled = true;

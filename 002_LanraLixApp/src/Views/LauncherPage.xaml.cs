@@ -827,9 +827,10 @@ namespace LanraLix.App.Views
 
         private async Task DoLaunchAsync()
         {
-            // Returns at once during a running launch or Java download. Otherwise the buttons are
-            // disabled for the whole check sequence, not just the game start.
+            // Returns at once during a running launch or Java download. Otherwise the flag is held
+            // and the buttons are disabled for the whole check sequence, not just the game start.
             if (_busy) return;
+            _busy = true;
             SetLaunchingUi(true);
             try
             {
@@ -841,6 +842,7 @@ namespace LanraLix.App.Views
                 // Cleared after every attempt, so the next launch only toggles the button that
                 // started it.
                 _busyButton = null;
+                _busy = false;
             }
         }
 
@@ -1006,9 +1008,6 @@ namespace LanraLix.App.Views
                 }
             }
 
-            // Set only for the game start itself. The checks above are guarded by the disabled
-            // buttons.
-            _busy = true;
             Progress.Value = 0;
             Report(new InstallProgress("正在启动游戏…"));
 
@@ -1046,7 +1045,6 @@ namespace LanraLix.App.Views
                 Progress.Visibility = Visibility.Collapsed;
                 SetStatus($"启动失败：{result.Message}");
             }
-            _busy = false;
         }
 
         /// <summary>直连了某个已知服务器时，把这次游玩记进「最近玩过的服务器」历史里。
@@ -1097,9 +1095,7 @@ namespace LanraLix.App.Views
 
         private async Task<bool> EnsureJavaAsync(int required)
         {
-            // Sets _busy for the download and clears it in finally, whether the download succeeds
-            // or fails.
-            _busy = true;
+            // Runs inside a launch, which holds _busy until it ends.
             Progress.Value = 0;
             Report(new InstallProgress($"本机没有满足要求的 Java，正在下载 Java {required}…"));
             try
@@ -1117,10 +1113,6 @@ namespace LanraLix.App.Views
                 SetStatus($"自动下载 Java {required} 失败：{ex.Message}。可在「设置 → 版本与运行时维护」点「下载适配 Java」重试，" +
                     $"或手动安装 Java {required} 后在设置页选择。");
                 return false;
-            }
-            finally
-            {
-                _busy = false;
             }
         }
 

@@ -47,7 +47,9 @@ public sealed class MarkupTextBlock : TextBlock
     private void Rebuild()
     {
         Inlines.Clear();
-        string raw = System.Net.WebUtility.HtmlDecode(MarkdownSupport.ToMarkup(Markup ?? string.Empty));
+        // Entities are decoded in the text between tags, not before the tags are found, so an
+        // escaped "&lt;" is shown rather than read as a tag.
+        string raw = MarkdownSupport.ToMarkup(Markup ?? string.Empty);
         if (raw.Length == 0) return;
 
         int bold = 0, italic = 0, underline = 0, lastIndex = 0;
@@ -60,7 +62,7 @@ public sealed class MarkupTextBlock : TextBlock
         {
             if (m.Index > lastIndex)
             {
-                string content = raw.Substring(lastIndex, m.Index - lastIndex);
+                string content = System.Net.WebUtility.HtmlDecode(raw.Substring(lastIndex, m.Index - lastIndex));
                 if (linkHref != null) linkBuffer!.Append(content);
                 else AddRun(content, bold > 0, italic > 0, underline > 0);
             }
@@ -151,7 +153,7 @@ public sealed class MarkupTextBlock : TextBlock
 
         if (lastIndex < raw.Length)
         {
-            string content = raw.Substring(lastIndex);
+            string content = System.Net.WebUtility.HtmlDecode(raw.Substring(lastIndex));
             if (linkHref != null) linkBuffer!.Append(content);
             else AddRun(content, bold > 0, italic > 0, underline > 0);
         }

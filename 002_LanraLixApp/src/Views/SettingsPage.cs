@@ -214,10 +214,10 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
         }
         this._suppressPick = false;
         LanraLix.Core.Launcher.JavaRuntime javaRuntime2 = ((num2 >= 0 && num2 < list.Count) ? list[num2] : null);
-        // The hint has four cases. Old versions accept only Java 8. Newer versions state whether
-        // the major version matches the required one or a higher one is used. With no runtime at
+        // Old versions accept only Java 8. Newer versions state whether the major version matches
+        // the required one, is lower, or is a higher one that will be used. With no runtime at
         // all, the user is pointed to the download button.
-        this.JavaHintText.Text = ((javaRuntime2 != null) ? ((!allowsNewer) ? ((javaRuntime2.MajorVersion == 8) ? (gameVersionId + " 属于老版本（1.13 之前），只能用 Java 8（Java 9+ 会启动失败）；当前选择满足要求。") : $"{gameVersionId} 属于老版本（1.13 之前），只能用 Java 8（Java 9+ 会启动失败）；当前选的是 Java {javaRuntime2.MajorVersion}，" + "点「下载适配 Java」会自动装 Java 8。") : ((javaRuntime2.MajorVersion == num) ? $"{gameVersionId} 官方要求 Java {num}（读自版本 JSON）；当前选择正好匹配。" : $"{gameVersionId} 官方要求 Java {num}（读自版本 JSON）；本机没有 Java {num}，" + $"将用 Java {javaRuntime2.MajorVersion} 启动（1.13 以后允许用更高的 Java，不必再下一份）。")) : (allowsNewer ? $"{gameVersionId} 需要 Java {num}（读自版本 JSON），但本机还没有可用的 Java；点「下载适配 Java」会自动装齐。" : (gameVersionId + " 属于老版本（1.13 之前），只能用 Java 8；本机还没有 Java 8，点「下载适配 Java」会自动装齐。")));
+        this.JavaHintText.Text = ((javaRuntime2 != null) ? ((!allowsNewer) ? ((javaRuntime2.MajorVersion == 8) ? (gameVersionId + " 属于老版本（1.13 之前），只能用 Java 8（Java 9+ 会启动失败）；当前选择满足要求。") : $"{gameVersionId} 属于老版本（1.13 之前），只能用 Java 8（Java 9+ 会启动失败）；当前选的是 Java {javaRuntime2.MajorVersion}，" + "点「下载适配 Java」会自动装 Java 8。") : ((javaRuntime2.MajorVersion == num) ? $"{gameVersionId} 官方要求 Java {num}（读自版本 JSON）；当前选择正好匹配。" : ((javaRuntime2.MajorVersion < num) ? $"{gameVersionId} 官方要求 Java {num}（读自版本 JSON）；当前选的 Java {javaRuntime2.MajorVersion} 低于要求，启动时会自动改用合适的 Java。" : $"{gameVersionId} 官方要求 Java {num}（读自版本 JSON）；" + $"将用 Java {javaRuntime2.MajorVersion} 启动（1.13 以后允许用更高的 Java，不必再下一份）。"))) : (allowsNewer ? $"{gameVersionId} 需要 Java {num}（读自版本 JSON），但本机还没有可用的 Java；点「下载适配 Java」会自动装齐。" : (gameVersionId + " 属于老版本（1.13 之前），只能用 Java 8；本机还没有 Java 8，点「下载适配 Java」会自动装齐。")));
     }
 
     private static string JavaChoiceText(LanraLix.Core.Launcher.JavaRuntime java, bool allowsNewer, int required)
@@ -282,14 +282,9 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
                 case "refresh":
                     {
                         System.Collections.Generic.IReadOnlyList<LanraLix.Core.Launcher.GameVersionInfo> source = this._session.Installation.GetInstalledVersions(this._session.GameRoot);
-                        this._suppressPick = true;
-                        this.VersionBox.ItemsSource = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(source, (LanraLix.Core.Launcher.GameVersionInfo v) => v.Id));
-                        string current = this._session.CurrentVersionId;
-                        // Unlike RefreshVersionList, this lists every installed version, including
-                        // unusable ones. The current version is kept if present (compared
-                        // case-insensitively); otherwise the first one is selected.
-                        this.VersionBox.SelectedItem = (current != null && System.Linq.Enumerable.Any(source, (LanraLix.Core.Launcher.GameVersionInfo v) => string.Equals(v.Id, current, System.StringComparison.OrdinalIgnoreCase))) ? current : System.Linq.Enumerable.FirstOrDefault(source)?.Id;
-                        this._suppressPick = false;
+                        // The same list as at start: usable versions only, and a missing current
+                        // version is replaced by the first one in the session as well.
+                        this.RefreshVersionList();
                         this.MaintenanceStatus.Text = (LanraLix.App.Services.AppEdition.AllowsVersionDownload ? $"已刷新：本机已安装 {source.Count} 个版本（安装新版本请点「安装版本…」）。" : $"已刷新：本机已安装 {source.Count} 个版本（本版本不下载游戏版本，请用官方启动器安装）。");
                         break;
                     }
@@ -435,11 +430,11 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
             this.SaveStatus.Text = "缓存时长需要是不小于 5 的整数";
             return;
         }
-        // Memory that is unparsable or below 512 MB is silently reset to 4096, not rejected. The
-        // slider allows 128, so values from 128 to 511 end up as 4096.
+        // Unparsable memory is reset to 4096, not rejected; a value below 512 MB, which the
+        // slider allows from 128, is raised to 512. The box shows the value that is saved.
         if (!int.TryParse(this.MemoryBox.Text.Trim(), out var result2) || result2 < 512)
         {
-            result2 = 4096;
+            result2 = result2 > 0 ? 512 : 4096;
             this.MemoryBox.Text = result2.ToString();
         }
         // Blank text is stored as null rather than as an empty string. The same applies to the

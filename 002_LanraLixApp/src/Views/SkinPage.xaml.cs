@@ -185,6 +185,9 @@ public partial class SkinPage
 
             // 稍等页面就绪再发：页面 skinview3d 装载得花数百毫秒，发得太早消息会丢。
             await Task.WhenAny(_pageReady.Task, Task.Delay(4000));
+            // The page was built with the background of its start; one picked since then is
+            // posted now that its listener exists.
+            PostToPage(new { type = "background", background = CurrentBackground });
             // 页面就绪（或等待超时）后再让 3D 画布显示出来。
             SkinView.Visibility = System.Windows.Visibility.Visible;
             // Each "skin" message makes the page build a new SkinViewer, so one reload must post
@@ -575,7 +578,8 @@ internal static class SkinPageHtml
 
           // 背景跟随拖拽旋转：地面同向转动，星点/天空做视差位移
           const shadow = document.getElementById('shadow');
-          const ground = document.getElementById('ground') || document.getElementById('grid');
+          const groundLayer = document.getElementById('ground');
+          const gridLayer = document.getElementById('grid');
           const starsLayer = document.getElementById('stars');
           const skyLayer = document.getElementById('sky');
           function syncShadow() {
@@ -611,6 +615,7 @@ internal static class SkinPageHtml
 
             if (viewer && viewer.playerWrapper) {
               const degrees = viewer.playerWrapper.rotation.y * 180 / Math.PI;
+              const ground = bg.isSky ? groundLayer : gridLayer;
               if (ground) {
                 ground.style.transform =
                   'perspective(' + (bg.isSky ? 340 : 320) + 'px) rotateX(' + (bg.isSky ? 64 : 63) + 'deg) rotateZ(' +

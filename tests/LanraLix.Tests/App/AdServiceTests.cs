@@ -58,5 +58,14 @@ public class AdServiceTests
 
         Assert.Contains(CatalogServer.AdEvents, e => e["eventType"]!.GetValue<string>() == "click_join");
         Assert.Equal("[]", QueueFile());
+
+        // Hiding reports a hide; an event reported while another is being sent goes out once.
+        var before = CatalogServer.AdEvents.Count;
+        ads.Hide(item);
+        ads.Report(item, "exposure");
+        await ads.FlushQueueAsync();
+        for (var i = 0; i < 40 && CatalogServer.AdEvents.Count < before + 2; i++) await Task.Delay(50);
+        Assert.Equal(["hide", "exposure"], CatalogServer.AdEvents.Skip(before).Select(e => e["eventType"]!.GetValue<string>()));
+        Assert.Empty(ads.ForSlot("home_hot_top"));
     }
 }

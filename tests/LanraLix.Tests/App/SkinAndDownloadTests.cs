@@ -64,6 +64,15 @@ public class SkinAndDownloadTests
         Assert.Equal((2, 1), (manager.Mod.Total, manager.Mod.Done));
         manager.ClearFinished();
         Assert.True(manager.IsEmpty);
+
+        // A category row's percentage text follows the percentage while its counts stay put.
+        var raised = new List<string?>();
+        manager.Mod.UpdateStage("下载中", true);
+        manager.Mod.Update(30, 2, 0);
+        manager.Mod.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        manager.Mod.Update(60, 2, 0);
+        Assert.Contains(nameof(CategoryProgress.DetailText), raised);
+        Assert.Equal("0/2 完成（60%）", manager.Mod.DetailText);
     }
 
     [Fact]
