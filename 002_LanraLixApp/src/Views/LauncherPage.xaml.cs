@@ -157,6 +157,9 @@ namespace LanraLix.App.Views
         /// <summary>按当前设置直接启动游戏。</summary>
         public Task LaunchWithCurrentSettingsAsync() => DoLaunchAsync();
 
+        /// <summary>A launch (its checks, Java download and game start) is running.</summary>
+        public bool IsLaunching => _busy;
+
         // ===== 账户类型（只负责切换，登录入口放在登录窗口里）=====
 
         private void BuildAccountTypes()

@@ -731,7 +731,8 @@ public partial class MainWindow
 
     private async void OnLaunchFromDetail(object sender, RoutedEventArgs e)
     {
-        if (_detailEntry is not { } entry) return;
+        // Ignored while a launch runs, as the hot cards do, so its version and address stay put.
+        if (_detailEntry is not { } entry || Launcher.IsLaunching) return;
         if (!await EnsureCompatibleVersionAsync(entry, entry.Name)) return;
         DetailPanel.Visibility = Visibility.Collapsed;
         Launcher.PrefillServer(_session.Store.GetPreferredRoute(entry.Id) ?? entry.EndPoint);
