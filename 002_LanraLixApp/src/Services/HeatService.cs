@@ -101,8 +101,8 @@ public sealed class HeatService
                 list.RemoveRange(0, list.Count - MaxEventsPerServer);
             }
         }
-        // Save takes its own snapshot and writes it under the lock, so every recorded event
-        // rewrites the whole file, newest last.
+        // Save writes under the lock, so every recorded event rewrites the whole file, newest
+        // last.
         Save();
     }
 
@@ -138,12 +138,10 @@ public sealed class HeatService
     {
         try
         {
-            Dictionary<string, List<HeatEvent>> snapshot;
             lock (_gate)
             {
-                snapshot = _events.ToDictionary(kv => kv.Key, kv => kv.Value.ToList());
                 Directory.CreateDirectory(AppSettings.Directory);
-                File.WriteAllText(FilePath, JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = true }));
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(_events, new JsonSerializerOptions { WriteIndented = true }));
             }
         }
         catch (Exception ex)

@@ -95,14 +95,12 @@ public sealed class LocalLatencyCache
     {
         try
         {
-            Dictionary<string, LocalLatencyEntry> snapshot;
             lock (_gate)
             {
-                // The copy is taken and written under the lock, so that concurrent Sets write one
-                // after another and the newest snapshot lands last.
-                snapshot = new Dictionary<string, LocalLatencyEntry>(_entries, StringComparer.OrdinalIgnoreCase);
+                // Written under the lock, so that concurrent Sets write one after another and the
+                // newest entries land last.
                 Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-                File.WriteAllText(_path, JsonSerializer.Serialize(snapshot, Json));
+                File.WriteAllText(_path, JsonSerializer.Serialize(_entries, Json));
             }
         }
         catch (Exception ex)
