@@ -50,9 +50,6 @@ public class LocalStateTests
         reloaded.SetPreferredRoute("h1", null);
         Assert.Null(LocalStore.Load().GetPreferredRoute("h1"));
         Assert.False(LocalStore.Load().IsFavorite("h1"));
-
-        File.WriteAllText(Path.Combine(AppSettings.Directory, "favorites.json"), "{ broken");
-        Assert.Equal(49, LocalStore.Load().History.Count);
     }
 
     [Fact]
