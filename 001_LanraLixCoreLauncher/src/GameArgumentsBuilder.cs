@@ -83,14 +83,8 @@ namespace LanraLix.Core.Launcher
         public string ClientJarPath { get; }
 
         public string MainClass => _chain.Entries
-            .Select(delegate(MinecraftVersionEntry e)
-            {
-                return e.MainClass;
-            })
-            .FirstOrDefault(delegate(string m)
-            {
-                return !string.IsNullOrWhiteSpace(m);
-            }) ?? string.Empty;
+            .Select(e => e.MainClass)
+            .FirstOrDefault(m => !string.IsNullOrWhiteSpace(m)) ?? string.Empty;
 
         public static string DefaultLauncherVersion => (Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 1, 0)).ToString(3);
 
@@ -174,16 +168,13 @@ namespace LanraLix.Core.Launcher
             var collected = new List<string>();
             foreach (MinecraftVersionEntry item in _chain.Entries.Skip(1).Reverse().Concat(new[] { _chain.Self }))
             {
-                JsonElement rules;
-                JsonElement? argumentsJvm = item.ArgumentsJvm;
-                JsonElement value;
-                if (!(argumentsJvm is JsonElement jvmArguments) || (value = jvmArguments).ValueKind != JsonValueKind.Array)
+                if (item.ArgumentsJvm is not JsonElement jvmArguments || jvmArguments.ValueKind != JsonValueKind.Array)
                 {
                     continue;
                 }
-                foreach (JsonElement argument in value.EnumerateArray())
+                foreach (JsonElement argument in jvmArguments.EnumerateArray())
                 {
-                    if (argument.ValueKind != JsonValueKind.Object || !argument.TryGetProperty("rules", out rules))
+                    if (argument.ValueKind != JsonValueKind.Object || !argument.TryGetProperty("rules", out _))
                     {
                         collected.Add(ElementText(argument).Replace(" ", string.Empty));
                     }
@@ -251,19 +242,7 @@ namespace LanraLix.Core.Launcher
         private static string BuildLibraryPath(string name, string librariesPath)
         {
             string[] segments = name.Split(':');
-            int num = segments.Length;
-            bool flag;
-            switch (num)
-            {
-                case 3:
-                case 4:
-                    flag = true;
-                    break;
-                default:
-                    flag = false;
-                    break;
-            }
-            if (!flag)
+            if (segments.Length is not (3 or 4))
             {
                 return null;
             }
@@ -279,13 +258,13 @@ namespace LanraLix.Core.Launcher
 
         private static string StripExtension(string value, ref string extension)
         {
-            int num = value.IndexOf('@');
-            if (num < 0)
+            int atIndex = value.IndexOf('@');
+            if (atIndex < 0)
             {
                 return value;
             }
-            extension = value.Substring(num + 1);
-            return value.Substring(0, num);
+            extension = value.Substring(atIndex + 1);
+            return value.Substring(0, atIndex);
         }
 
         private static int CompareVersions(string left, string right)
@@ -374,16 +353,14 @@ namespace LanraLix.Core.Launcher
 
         private static string JoinGameElements(MinecraftVersionEntry entry)
         {
-            JsonElement argumentsGame;
-            if (!(entry.ArgumentsGame is JsonElement gameElement) || (argumentsGame = gameElement).ValueKind != JsonValueKind.Array)
+            if (entry.ArgumentsGame is not JsonElement argumentsGame || argumentsGame.ValueKind != JsonValueKind.Array)
             {
                 return string.Empty;
             }
             var parts = new List<string>();
             foreach (JsonElement argument in argumentsGame.EnumerateArray())
             {
-                JsonElement rules;
-                if (argument.ValueKind != JsonValueKind.Object || !argument.TryGetProperty("rules", out rules))
+                if (argument.ValueKind != JsonValueKind.Object || !argument.TryGetProperty("rules", out _))
                 {
                     parts.Add(ElementText(argument));
                 }
@@ -569,24 +546,19 @@ namespace LanraLix.Core.Launcher
 
         private static string ElementText(JsonElement element)
         {
-            string text;
             if (element.ValueKind == JsonValueKind.String)
             {
-                text = element.GetString() ?? string.Empty;
+                return element.GetString() ?? string.Empty;
             }
-            else
-            {
-                text = element.GetRawText();
-            }
-            return text;
+            return element.GetRawText();
         }
 
         private static string ReplacePlaceholders(string template, Dictionary<string, string> placeholders)
         {
             string result = template;
-            foreach (KeyValuePair<string, string> pl in placeholders)
+            foreach (KeyValuePair<string, string> placeholder in placeholders)
             {
-                NetCompat.Deconstruct(pl, out var key, out var value);
+                NetCompat.Deconstruct(placeholder, out var key, out var value);
                 result = NetCompat.Replace(result, key, value, StringComparison.Ordinal);
             }
             return result;
@@ -608,9 +580,7 @@ namespace LanraLix.Core.Launcher
             {
                 using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion"))
                 {
-                    object value = key?.GetValue("CurrentMajorVersionNumber");
-                    int version;
-                    return (value is int) && (version = (int)value) >= 10;
+                    return key?.GetValue("CurrentMajorVersionNumber") is int version && version >= 10;
                 }
             }
             catch (Exception)

@@ -330,10 +330,7 @@ public sealed class JavaRuntimeService
         var tasks = new List<Task>();
         foreach (var (scanRoot, depth) in roots)
         {
-            // Each task gets its own copy of the root and depth that it captures.
-            var r = scanRoot;
-            var d = depth;
-            tasks.Add(Task.Run(() => ScanTree(r, d, deadline, cancellationToken, skipped, state)));
+            tasks.Add(Task.Run(() => ScanTree(scanRoot, depth, deadline, cancellationToken, skipped, state)));
         }
 
         try
@@ -616,16 +613,16 @@ public sealed class JavaRuntimeService
         arch = string.Empty;
         // java.exe next to the found binary is preferred for the probe. The found binary itself is
         // used when there is no java.exe.
-        var javaw = Path.Combine(Path.GetDirectoryName(javaExe) ?? string.Empty, "java.exe");
-        if (!File.Exists(javaw))
+        var probeExe = Path.Combine(Path.GetDirectoryName(javaExe) ?? string.Empty, "java.exe");
+        if (!File.Exists(probeExe))
         {
-            javaw = javaExe;
+            probeExe = javaExe;
         }
         try
         {
             using var process = Process.Start(new ProcessStartInfo
             {
-                FileName = javaw,
+                FileName = probeExe,
                 // -version is typically on stderr; stdout alone often has only "(build ...)".
                 Arguments = "-XshowSettings:properties -version",
                 RedirectStandardError = true,

@@ -68,11 +68,11 @@ public static class MinecraftLibraryRules
 
         foreach (var key in ClassifierKeys())
         {
-            if (!classifiers.TryGetProperty(key, out var node) || !node.TryGetProperty("path", out var pathNode2)) continue;
-            var p = pathNode2.GetString();
-            if (string.IsNullOrEmpty(p)) continue;
-            var s = node.TryGetProperty("size", out var sizeNode2) && sizeNode2.TryGetInt64(out var parsed2) ? parsed2 : 0;
-            return (p, node.TryGetProperty("sha1", out var sha2) ? sha2.GetString() : null, s);
+            if (!classifiers.TryGetProperty(key, out var node) || !node.TryGetProperty("path", out var classifierPathNode)) continue;
+            var classifierPath = classifierPathNode.GetString();
+            if (string.IsNullOrEmpty(classifierPath)) continue;
+            var classifierSize = node.TryGetProperty("size", out var classifierSizeNode) && classifierSizeNode.TryGetInt64(out var parsedClassifierSize) ? parsedClassifierSize : 0;
+            return (classifierPath, node.TryGetProperty("sha1", out var classifierSha) ? classifierSha.GetString() : null, classifierSize);
         }
 
         return null;

@@ -38,9 +38,8 @@ namespace LanraLix.Core.Launcher
             CancellationToken cancellationToken = default)
         {
             // 玩家常把结尾斜杠、空格一起带上；更糟的是只给域名（littleskin.cn）。都修一下
-            var resolvedRoot = await ResolveApiRootAsync(serverUrl, cancellationToken).ConfigureAwait(false);
             // Null means neither candidate address returned metadata with "meta".
-            var root = resolvedRoot ?? throw new InvalidOperationException(
+            var root = await ResolveApiRootAsync(serverUrl, cancellationToken).ConfigureAwait(false) ?? throw new InvalidOperationException(
                 "外置登录失败：无法识别皮肤站地址「" + serverUrl + "」。\n" +
                 "请填皮肤站的 API 根地址，例如 https://littleskin.cn/api/yggdrasil，或直接填域名让程序自动识别。");
 
@@ -72,16 +71,16 @@ namespace LanraLix.Core.Launcher
                 }
 
                 using var document = JsonDocument.Parse(body);
-                var root2 = document.RootElement;
+                var responseRoot = document.RootElement;
 
-                var accessToken = GetString(root2, "accessToken");
-                var clientToken = GetString(root2, "clientToken");
+                var accessToken = GetString(responseRoot, "accessToken");
+                var clientToken = GetString(responseRoot, "clientToken");
 
                 var name = string.Empty;
                 var uuid = string.Empty;
                 // selectedProfile is optional here. Without it, name stays empty and the check
                 // below rejects the login.
-                if (root2.TryGetProperty("selectedProfile", out var profile) && profile.ValueKind == JsonValueKind.Object)
+                if (responseRoot.TryGetProperty("selectedProfile", out var profile) && profile.ValueKind == JsonValueKind.Object)
                 {
                     name = GetString(profile, "name");
                     uuid = GetString(profile, "id");
