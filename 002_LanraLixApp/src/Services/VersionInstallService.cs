@@ -38,11 +38,11 @@ namespace LanraLix.App.Services
                 watcher.Start("正在准备安装");
 
                 // —— 选择覆盖时先删掉目标目录 ——
-                var tempDir = Path.Combine(versionsDir, plan.TargetName);
+                var targetVersionDir = Path.Combine(versionsDir, plan.TargetName);
                 // Deleting before step ① also affects the skip check below: if TargetName equals
                 // the game version, the base game is downloaded again instead of being reused.
-                if (plan.Overwrite && Directory.Exists(tempDir))
-                    Directory.Delete(tempDir, true);
+                if (plan.Overwrite && Directory.Exists(targetVersionDir))
+                    Directory.Delete(targetVersionDir, true);
 
                 // —— ① 游戏本体（本地已有同版本目录就跳过） ——
                 var gameStep = steps.First(s => s.Category == DownloadCategory.游戏本体);
@@ -52,35 +52,33 @@ namespace LanraLix.App.Services
                 var gameExisted = Directory.Exists(Path.Combine(versionsDir, plan.GameVersion));
                 if (!gameExisted)
                 {
-                    var o1 = await session.Installation.InstallWithFallbackAsync(
+                    var gameOutcome = await session.Installation.InstallWithFallbackAsync(
                         plan.GameVersion, "原版", null, session.GameRoot,
                         session.Settings.UseMirror, external, token);
-                    if (!o1.Success)
-                        return (false, $"游戏本体安装失败：{o1.Message}", null);
-                    var resolved = string.IsNullOrWhiteSpace(o1.VersionId) ? plan.GameVersion : o1.VersionId;
-                    gameVersion = resolved;
+                    if (!gameOutcome.Success)
+                        return (false, $"游戏本体安装失败：{gameOutcome.Message}", null);
+                    gameVersion = string.IsNullOrWhiteSpace(gameOutcome.VersionId) ? plan.GameVersion : gameOutcome.VersionId;
                 }
                 gameStep.Percentage = 100;
                 gameStep.Status = DownloadStatus.已完成;
 
                 // —— ② 模组加载器（加载器自行命名的目录就用它自己的名字） ——
-                if (plan.Loader != "不安装")
+                if (plan.Loader != VersionInstallPlan.NoLoader)
                 {
                     var loaderStep = steps.First(s => s.Category == DownloadCategory.模组加载器);
                     loaderStep.Status = DownloadStatus.下载中;
 
                     // The loader is always requested against plan.GameVersion, not the id from
                     // step ①, because the loader installer needs the vanilla version number.
-                    var o2 = await session.Installation.InstallWithFallbackAsync(
+                    var loaderOutcome = await session.Installation.InstallWithFallbackAsync(
                         plan.GameVersion, plan.Loader, plan.LoaderVersion, session.GameRoot,
                         session.Settings.UseMirror, external, token);
-                    if (!o2.Success)
-                        return (false, $"{plan.Loader} 安装失败：{o2.Message}", null);
+                    if (!loaderOutcome.Success)
+                        return (false, $"{plan.Loader} 安装失败：{loaderOutcome.Message}", null);
 
                     // When the installer returns no id, the work continues under the previous
                     // name, whether that is the game version or the id from step ①.
-                    var loaderName = string.IsNullOrWhiteSpace(o2.VersionId) ? gameVersion : o2.VersionId;
-                    gameVersion = loaderName;
+                    gameVersion = string.IsNullOrWhiteSpace(loaderOutcome.VersionId) ? gameVersion : loaderOutcome.VersionId;
 
                     // 按加载器版本补齐游戏文件
                     await new GameFileDownloader()
@@ -92,7 +90,7 @@ namespace LanraLix.App.Services
                 }
 
                 // —— ③ 光影（装到当前版本目录） ——
-                if (plan.Shader != "不安装")
+                if (plan.Shader != VersionInstallPlan.NoShader)
                 {
                     var shaderStep = steps.First(s => s.Category == DownloadCategory.光影);
                     shaderStep.Status = DownloadStatus.下载中;

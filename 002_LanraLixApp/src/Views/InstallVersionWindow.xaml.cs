@@ -43,8 +43,8 @@ public partial class InstallVersionWindow : Window
     }
 
     private string GameVersion => GameVersionBox.Text.Trim();
-    private string SelectedLoader => (LoaderBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "不安装";
-    private string SelectedShader => (ShaderBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "不安装";
+    private string SelectedLoader => (LoaderBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? VersionInstallPlan.NoLoader;
+    private string SelectedShader => (ShaderBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? VersionInstallPlan.NoShader;
 
     // ------------------------------------------------------------------
     // 数据刷新
@@ -141,7 +141,7 @@ public partial class InstallVersionWindow : Window
         try
         {
             var loader = SelectedLoader;
-            if (loader == "不安装")
+            if (loader == VersionInstallPlan.NoLoader)
             {
                 LoaderVersionBox.ItemsSource = null;
                 LoaderVersionBox.IsEnabled = false;
@@ -189,7 +189,7 @@ public partial class InstallVersionWindow : Window
             }
 
             var shader = SelectedShader;
-            if (shader == "不安装")
+            if (shader == VersionInstallPlan.NoShader)
             {
                 ShaderVersionBox.ItemsSource = null;
                 ShaderVersionBox.IsEnabled = false;
@@ -258,11 +258,11 @@ public partial class InstallVersionWindow : Window
         var shader = SelectedShader;
         var loaderVersion = LoaderVersionBox.SelectedItem as string;
         // A chosen loader needs a selected version; the list may be empty for this game version.
-        if (loader != "不安装" && string.IsNullOrWhiteSpace(loaderVersion))
+        if (loader != VersionInstallPlan.NoLoader && string.IsNullOrWhiteSpace(loaderVersion))
         { StatusText.Text = $"请选择 {loader} 的版本。"; return; }
 
         // 装上也跑不起来的组合直接拦住。
-        if (loader != "不安装" && loaderVersion is { Length: > 0 })
+        if (loader != VersionInstallPlan.NoLoader && loaderVersion is { Length: > 0 })
         {
             // The compatibility check is repeated at install time because the displayed list can
             // include rejected versions when none passed.
@@ -283,11 +283,11 @@ public partial class InstallVersionWindow : Window
         {
             new(DownloadCategory.游戏本体, "游戏本体 " + gameVersion)
         };
-        if (loader != "不安装") steps.Add(new DownloadStep(DownloadCategory.模组加载器, $"{loader} {loaderVersion}"));
-        if (shader != "不安装") steps.Add(new DownloadStep(DownloadCategory.光影, shader));
+        if (loader != VersionInstallPlan.NoLoader) steps.Add(new DownloadStep(DownloadCategory.模组加载器, $"{loader} {loaderVersion}"));
+        if (shader != VersionInstallPlan.NoShader) steps.Add(new DownloadStep(DownloadCategory.光影, shader));
 
-        var loaderText = loader == "不安装" ? "原版" : $"{loader} {loaderVersion}";
-        var shaderText = shader == "不安装" ? "无光影" : shader;
+        var loaderText = loader == VersionInstallPlan.NoLoader ? "原版" : $"{loader} {loaderVersion}";
+        var shaderText = shader == VersionInstallPlan.NoShader ? "无光影" : shader;
         var task = new DownloadTask($"{gameVersion}（{loaderText} · {shaderText}）→ {targetName}", steps);
 
         DownloadManager.Current.Enqueue(task, async (progress, token) =>

@@ -231,7 +231,7 @@ public partial class LoginWindow
             // The unified pass prefills a default site address. The user may still edit it, and it
             // is passed through as typed (trimmed).
             ServerLabel.Text = "站点地址（默认 auth.mc-user.com:233）";
-            ServerUrlBox.Text = "https://auth.mc-user.com:233/";
+            ServerUrlBox.Text = UnifiedPassAuth.DefaultBaseUrl;
         }
 
         PasswordLabel.Visibility = offline ? Visibility.Collapsed : Visibility.Visible;

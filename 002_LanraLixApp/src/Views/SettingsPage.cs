@@ -37,8 +37,8 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
         // shows as light.
         this.ThemeBox.SelectedIndex = this._session.Settings.ThemeMode switch
         {
-            "dark" => 1,
-            "system" => 2,
+            LanraLix.App.Services.ThemeManager.Dark => 1,
+            LanraLix.App.Services.ThemeManager.System => 2,
             _ => 0,
         };
         this._suppressTheme = false;
@@ -52,15 +52,15 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
 
     private void OnThemeChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        if (this._suppressTheme || (object)this.ThemeBox == null)
+        if (this._suppressTheme || this.ThemeBox == null)
             return;
         // Theme changes are saved and applied at once, unlike the other fields, which wait for
         // OnSave.
         this._session.Settings.ThemeMode = this.ThemeBox.SelectedIndex switch
         {
-            1 => "dark",
-            2 => "system",
-            _ => "light",
+            1 => LanraLix.App.Services.ThemeManager.Dark,
+            2 => LanraLix.App.Services.ThemeManager.System,
+            _ => LanraLix.App.Services.ThemeManager.Light,
         };
         this._session.Settings.Save();
         LanraLix.App.Services.ThemeManager.Apply(this._session.Settings.ThemeMode);
@@ -70,19 +70,17 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
     {
         LanraLix.App.Services.RemoteCatalogService remoteCatalog = this._session.RemoteCatalog;
         LanraLix.App.Services.CatalogStore catalog = this._session.Catalog;
-        string text;
+        string lastUpdated;
         // A null LastUpdatedAt means no successful update has happened yet.
         if (!catalog.LastUpdatedAt.HasValue)
         {
-            text = "（还没成功更新过）";
+            lastUpdated = "（还没成功更新过）";
         }
         else
         {
-            System.DateTimeOffset valueOrDefault = catalog.LastUpdatedAt.GetValueOrDefault();
-            text = valueOrDefault.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
+            lastUpdated = catalog.LastUpdatedAt.GetValueOrDefault().ToLocalTime().ToString("yyyy-MM-dd HH:mm");
         }
-        string text2 = text;
-        this.CatalogStatus.Text = $"当前数据版本：revision {catalog.Revision}（{catalog.LoadEntries().Count} 条）\n" + "上次更新时间：" + text2 + "\n最近一次检查：" + remoteCatalog.LastCheckMessage;
+        this.CatalogStatus.Text = $"当前数据版本：revision {catalog.Revision}（{catalog.LoadEntries().Count} 条）\n" + "上次更新时间：" + lastUpdated + "\n最近一次检查：" + remoteCatalog.LastCheckMessage;
     }
 
     private async void OnRefreshCatalog(object sender, System.Windows.RoutedEventArgs e)
@@ -109,26 +107,26 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
     {
         // Whole megabytes of available memory. Below 1024 MB the reading is treated as unusable
         // and 8192 MB is assumed, so the slider still gets a wide range.
-        int num = (int)(LanraLix.Core.Compat.NetCompat.AvailableMemoryBytes() / 1024 / 1024);
-        if (num < 1024)
+        int availableMb = (int)(LanraLix.Core.Compat.NetCompat.AvailableMemoryBytes() / 1024 / 1024);
+        if (availableMb < 1024)
         {
-            num = 8192;
+            availableMb = 8192;
         }
         // The maximum is rounded down to a multiple of 128 and is never below 128. For example,
         // 12000 MB gives 12000 / 128 = 93, so 93 * 128 = 11904 MB.
-        int maxMb = System.Math.Max(128, num / 128 * 128);
+        int maxMb = System.Math.Max(128, availableMb / 128 * 128);
         this.MemorySlider.Minimum = 128.0;
         this.MemorySlider.Maximum = maxMb;
         // A saved value outside 128..max is shown clamped on the slider. MemoryBox keeps the saved
         // number until the slider fires its change event.
-        this.MemorySlider.Value = (double)LanraLix.Core.Compat.NetCompat.Clamp(this._session.Settings.MaxMemoryMb, 128, maxMb);
-        this.MemoryRangeText.Text = $"可拖动设置：128 MB ～ {maxMb} MB（本机物理内存 {num} MB，步进 128 MB）";
+        this.MemorySlider.Value = LanraLix.Core.Compat.NetCompat.Clamp(this._session.Settings.MaxMemoryMb, 128, maxMb);
+        this.MemoryRangeText.Text = $"可拖动设置：128 MB ～ {maxMb} MB（本机物理内存 {availableMb} MB，步进 128 MB）";
     }
 
     private void OnMemorySliderChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
     {
         // Handlers can fire during InitializeComponent, before the named controls are assigned.
-        if ((object)this.MemoryBox == null)
+        if (this.MemoryBox == null)
             return;
         // Snaps to the 128 MB step, so 1000 becomes round(7.8125) * 128 = 1024. Writing MemoryBox
         // raises OnMemoryTextChanged, which sets the slider back to this snapped value. The round
@@ -138,11 +136,11 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
 
     private void OnMemoryTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
-        if ((object)this.MemorySlider != null && int.TryParse(this.MemoryBox.Text?.Trim(), out var value))
+        if (this.MemorySlider != null && int.TryParse(this.MemoryBox.Text?.Trim(), out var value))
         {
             // Typed values are clamped into the slider range, but the text box keeps whatever was
             // typed. OnSave validates the text, not the slider.
-            this.MemorySlider.Value = LanraLix.Core.Compat.NetCompat.Clamp((double)value, this.MemorySlider.Minimum, this.MemorySlider.Maximum);
+            this.MemorySlider.Value = LanraLix.Core.Compat.NetCompat.Clamp(value, this.MemorySlider.Minimum, this.MemorySlider.Maximum);
         }
     }
 
@@ -171,15 +169,15 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
         System.Collections.Generic.List<LanraLix.Core.Launcher.GameVersionInfo> list = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(installed, (LanraLix.Core.Launcher.GameVersionInfo v) => !v.IsUsable));
         if (list.Count == 0)
         {
-            if ((object)this.IncompleteVersionsText != null)
+            if (this.IncompleteVersionsText != null)
             {
                 this.IncompleteVersionsText.Visibility = System.Windows.Visibility.Collapsed;
             }
             return;
         }
-        string arg = string.Join("、", System.Linq.Enumerable.Select(list, (LanraLix.Core.Launcher.GameVersionInfo v) => v.Id));
+        string ids = string.Join("、", System.Linq.Enumerable.Select(list, (LanraLix.Core.Launcher.GameVersionInfo v) => v.Id));
         // The advice depends on whether this edition can download game versions.
-        this.IncompleteVersionsText.Text = $"检测到 {list.Count} 个不完整的版本目录（缺少版本 JSON，无法启动，也不会出现在版本列表里）：" + arg + (LanraLix.App.Services.AppEdition.AllowsVersionDownload ? "。如果是手动放进去的 OptiFine 安装器，请用「安装版本…」重新安装光影。" : "。本版本不下载游戏版本，请用官方启动器补齐这些版本。");
+        this.IncompleteVersionsText.Text = $"检测到 {list.Count} 个不完整的版本目录（缺少版本 JSON，无法启动，也不会出现在版本列表里）：" + ids + (LanraLix.App.Services.AppEdition.AllowsVersionDownload ? "。如果是手动放进去的 OptiFine 安装器，请用「安装版本…」重新安装光影。" : "。本版本不下载游戏版本，请用官方启动器补齐这些版本。");
         this.IncompleteVersionsText.Visibility = System.Windows.Visibility.Visible;
     }
 
@@ -188,36 +186,36 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
         this._session.EnsureJavaRestored();
         System.Collections.Generic.List<LanraLix.Core.Launcher.JavaRuntime> list = System.Linq.Enumerable.ToList(this._session.GetJavaRuntimes(false));
         string gameVersionId = this._session.CurrentVersionId ?? string.Empty;
-        int num = LanraLix.Core.Launcher.JavaRuntimeService.RequiredFeatureVersion(this._session.GameRoot, gameVersionId);
+        int required = LanraLix.Core.Launcher.JavaRuntimeService.RequiredFeatureVersion(this._session.GameRoot, gameVersionId);
         bool allowsNewer = LanraLix.Core.Launcher.JavaRuntimeService.AllowsNewerJava(gameVersionId);
         this._suppressPick = true;
-        this.JavaBox.ItemsSource = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(list, (LanraLix.Core.Launcher.JavaRuntime j) => JavaChoiceText(j, allowsNewer, num)));
+        this.JavaBox.ItemsSource = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(list, (LanraLix.Core.Launcher.JavaRuntime j) => JavaChoiceText(j, allowsNewer, required)));
         // Paths are matched case-insensitively, so the same runtime found under different casing
         // keeps its selection.
-        int num2 = ((this._session.CurrentJava != null) ? list.FindIndex((LanraLix.Core.Launcher.JavaRuntime j) => string.Equals(j.JavaPath, this._session.CurrentJava.JavaPath, System.StringComparison.OrdinalIgnoreCase)) : (-1));
-        if (num2 < 0 && list.Count > 0)
+        int selectedIndex = ((this._session.CurrentJava != null) ? list.FindIndex((LanraLix.Core.Launcher.JavaRuntime j) => string.Equals(j.JavaPath, this._session.CurrentJava.JavaPath, System.StringComparison.OrdinalIgnoreCase)) : (-1));
+        if (selectedIndex < 0 && list.Count > 0)
         {
-            LanraLix.Core.Launcher.JavaRuntime javaRuntime = LanraLix.Core.Launcher.JavaRuntimeService.PickBest(list, gameVersionId, num);
+            LanraLix.Core.Launcher.JavaRuntime best = LanraLix.Core.Launcher.JavaRuntimeService.PickBest(list, gameVersionId, required);
             // PickBest may return null or a runtime not in the list. Either way the first entry is
             // used.
-            num2 = ((javaRuntime != null) ? list.IndexOf(javaRuntime) : 0);
-            if (num2 < 0)
+            selectedIndex = ((best != null) ? list.IndexOf(best) : 0);
+            if (selectedIndex < 0)
             {
-                num2 = 0;
+                selectedIndex = 0;
             }
         }
-        this.JavaBox.SelectedIndex = num2;
-        // num2 stays -1 only when the list is empty, and then CurrentJava is left unchanged.
-        if (num2 >= 0)
+        this.JavaBox.SelectedIndex = selectedIndex;
+        // selectedIndex stays -1 only when the list is empty, and then CurrentJava is left unchanged.
+        if (selectedIndex >= 0)
         {
-            this._session.CurrentJava = list[num2];
+            this._session.CurrentJava = list[selectedIndex];
         }
         this._suppressPick = false;
-        LanraLix.Core.Launcher.JavaRuntime javaRuntime2 = ((num2 >= 0 && num2 < list.Count) ? list[num2] : null);
+        LanraLix.Core.Launcher.JavaRuntime selected = ((selectedIndex >= 0 && selectedIndex < list.Count) ? list[selectedIndex] : null);
         // Old versions accept only Java 8. Newer versions state whether the major version matches
         // the required one, is lower, or is a higher one that will be used. With no runtime at
         // all, the user is pointed to the download button.
-        this.JavaHintText.Text = ((javaRuntime2 != null) ? ((!allowsNewer) ? ((javaRuntime2.MajorVersion == 8) ? (gameVersionId + " 属于老版本（1.13 之前），只能用 Java 8（Java 9+ 会启动失败）；当前选择满足要求。") : $"{gameVersionId} 属于老版本（1.13 之前），只能用 Java 8（Java 9+ 会启动失败）；当前选的是 Java {javaRuntime2.MajorVersion}，" + "点「下载适配 Java」会自动装 Java 8。") : ((javaRuntime2.MajorVersion == num) ? $"{gameVersionId} 官方要求 Java {num}（读自版本 JSON）；当前选择正好匹配。" : ((javaRuntime2.MajorVersion < num) ? $"{gameVersionId} 官方要求 Java {num}（读自版本 JSON）；当前选的 Java {javaRuntime2.MajorVersion} 低于要求，启动时会自动改用合适的 Java。" : $"{gameVersionId} 官方要求 Java {num}（读自版本 JSON）；" + $"将用 Java {javaRuntime2.MajorVersion} 启动（1.13 以后允许用更高的 Java，不必再下一份）。"))) : (allowsNewer ? $"{gameVersionId} 需要 Java {num}（读自版本 JSON），但本机还没有可用的 Java；点「下载适配 Java」会自动装齐。" : (gameVersionId + " 属于老版本（1.13 之前），只能用 Java 8；本机还没有 Java 8，点「下载适配 Java」会自动装齐。")));
+        this.JavaHintText.Text = ((selected != null) ? ((!allowsNewer) ? ((selected.MajorVersion == 8) ? (gameVersionId + " 属于老版本（1.13 之前），只能用 Java 8（Java 9+ 会启动失败）；当前选择满足要求。") : $"{gameVersionId} 属于老版本（1.13 之前），只能用 Java 8（Java 9+ 会启动失败）；当前选的是 Java {selected.MajorVersion}，" + "点「下载适配 Java」会自动装 Java 8。") : ((selected.MajorVersion == required) ? $"{gameVersionId} 官方要求 Java {required}（读自版本 JSON）；当前选择正好匹配。" : ((selected.MajorVersion < required) ? $"{gameVersionId} 官方要求 Java {required}（读自版本 JSON）；当前选的 Java {selected.MajorVersion} 低于要求，启动时会自动改用合适的 Java。" : $"{gameVersionId} 官方要求 Java {required}（读自版本 JSON）；" + $"将用 Java {selected.MajorVersion} 启动（1.13 以后允许用更高的 Java，不必再下一份）。"))) : (allowsNewer ? $"{gameVersionId} 需要 Java {required}（读自版本 JSON），但本机还没有可用的 Java；点「下载适配 Java」会自动装齐。" : (gameVersionId + " 属于老版本（1.13 之前），只能用 Java 8；本机还没有 Java 8，点「下载适配 Java」会自动装齐。")));
     }
 
     private static string JavaChoiceText(LanraLix.Core.Launcher.JavaRuntime java, bool allowsNewer, int required)
@@ -238,11 +236,11 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
 
     private void OnVersionPicked(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        if (this._suppressPick || !(this.VersionBox.SelectedItem is string text))
+        if (this._suppressPick || !(this.VersionBox.SelectedItem is string versionId))
         {
             return;
         }
-        this._session.CurrentVersionId = text;
+        this._session.CurrentVersionId = versionId;
         this.RefreshJavaList();
         this.LauncherReloadRequested?.Invoke();
     }
@@ -267,7 +265,7 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
     {
         // Ignores clicks while another maintenance action runs, and ignores senders without a
         // string Tag.
-        if (this._busy || !(((sender as System.Windows.FrameworkElement)?.Tag is string tag) && tag != null))
+        if (this._busy || !((sender as System.Windows.FrameworkElement)?.Tag is string tag))
         {
             return;
         }
@@ -350,8 +348,8 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
                         this.MaintenanceStatus.Text = "已在「资源下载」里开始安装整合包…";
                         // _busy stays set until the queued install finishes, so other maintenance
                         // buttons do nothing meanwhile.
-                        bool flag = await task.Completion;
-                        this.MaintenanceStatus.Text = (flag ? "整合包安装完成（明细见「资源下载」）。" : "整合包安装失败或被取消，详情见「资源下载」。");
+                        bool installed = await task.Completion;
+                        this.MaintenanceStatus.Text = (installed ? "整合包安装完成（明细见「资源下载」）。" : "整合包安装失败或被取消，详情见「资源下载」。");
                         this.RefreshVersionList();
                         break;
                     }
@@ -415,35 +413,35 @@ public partial class SettingsPage : System.Windows.Controls.UserControl
 
     private void OnBrowseGameDir(object sender, System.Windows.RoutedEventArgs e)
     {
-        string text = FolderPicker.PickFolder(System.Windows.Window.GetWindow(this), "选择 .minecraft 目录", this.GameDirBox.Text);
-        if (text != null)
+        string folder = FolderPicker.PickFolder(System.Windows.Window.GetWindow(this), "选择 .minecraft 目录", this.GameDirBox.Text);
+        if (folder != null)
         {
-            this.GameDirBox.Text = text;
+            this.GameDirBox.Text = folder;
         }
     }
 
     private void OnSave(object sender, System.Windows.RoutedEventArgs e)
     {
         // The cache duration must be an integer of at least 5 seconds. Otherwise nothing is saved.
-        if (!int.TryParse(this.CacheBox.Text.Trim(), out var result) || result < 5)
+        if (!int.TryParse(this.CacheBox.Text.Trim(), out var cacheSeconds) || cacheSeconds < 5)
         {
             this.SaveStatus.Text = "缓存时长需要是不小于 5 的整数";
             return;
         }
         // Unparsable memory is reset to 4096, not rejected; a value below 512 MB, which the
         // slider allows from 128, is raised to 512. The box shows the value that is saved.
-        if (!int.TryParse(this.MemoryBox.Text.Trim(), out var result2) || result2 < 512)
+        if (!int.TryParse(this.MemoryBox.Text.Trim(), out var memoryMb) || memoryMb < 512)
         {
-            result2 = result2 > 0 ? 512 : 4096;
-            this.MemoryBox.Text = result2.ToString();
+            memoryMb = memoryMb > 0 ? 512 : 4096;
+            this.MemoryBox.Text = memoryMb.ToString();
         }
         // Blank text is stored as null rather than as an empty string. The same applies to the
         // server address below.
         this._session.Settings.GameDirectory = (string.IsNullOrWhiteSpace(this.GameDirBox.Text) ? null : this.GameDirBox.Text.Trim());
         this._session.Settings.UseMirror = this.MirrorBox.IsChecked == true;
         this._session.Settings.EnableQuery = this.QueryBox.IsChecked == true;
-        this._session.Settings.CacheSeconds = result;
-        this._session.Settings.MaxMemoryMb = result2;
+        this._session.Settings.CacheSeconds = cacheSeconds;
+        this._session.Settings.MaxMemoryMb = memoryMb;
         this._session.Settings.VersionIsolation = this.IsolationBox.IsChecked == true;
         this._session.Settings.TrayAfterLaunch = this.TrayAfterLaunchBox.IsChecked == true;
         this._session.Settings.TrayOnClose = this.TrayOnCloseBox.IsChecked == true;
